@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Zenlavia.App.Views;
+
+public partial class DashboardView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; the view keeps no state of its own.
+    /// </summary>
+    public DashboardView()
+    {
+        InitializeComponent();
+    }
+}
