@@ -11,6 +11,8 @@ public enum HostProtocol { Windows, Ssh, LocalMachine }
 public enum CredentialKind { Password, SshPrivateKey }
 public enum DangerLevel { Read, Change, Disruptive }
 public enum RecordingPolicy { Off, Optional, Required }
+/// <summary>Whether an action ran, and if not, why: Refused covers the production lock and a wrong typed phrase;
+/// Failed means the action passed the gate but the executor threw.</summary>
 public enum GateStatus { Executed, Refused, Declined, Failed, Cancelled }
 public enum MonitorKind { Ping, Port, Service, DiskFree }
 public enum Recurrence { None, Daily, Weekly }

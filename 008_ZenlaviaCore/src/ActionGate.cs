@@ -79,7 +79,7 @@ public sealed class ActionGate : IActionGate
         }
 
         // Quiet read-only requests are not audited — they would drown the log.
-        var audited = !request.Quiet || effective != DangerLevel.View;
+        var audited = !request.Quiet || effective != DangerLevel.Read;
 
         if (audited)
         {

@@ -62,31 +62,6 @@ public sealed record ConfirmationResponse(bool Accepted, string TypedPhrase = ""
     public static readonly ConfirmationResponse Declined = new(false);
 }
 
-/// <summary>Whether an action ran, and if not, why.</summary>
-public enum GateStatus
-{
-    /// <summary>
-    /// The executor was called and returned; Value holds its result.
-    /// </summary>
-    Executed,
-    /// <summary>
-    /// No user decision was available yet, so nothing ran.
-    /// </summary>
-    ConfirmationRequired,
-    /// <summary>
-    /// The user cancelled or escaped; nothing ran.
-    /// </summary>
-    Declined,
-    /// <summary>
-    /// The user accepted, but the typed phrase did not match the required one, so nothing ran.
-    /// </summary>
-    WrongPhrase,
-    /// <summary>
-    /// The action passed the gate, but the executor failed.
-    /// </summary>
-    ExecutionFailed,
-}
-
 /// <summary>The result of asking the gate to run an action.</summary>
 /// <param name="Status">Whether the action ran, exactly what a caller branches on.</param>
 /// <param name="Value">The executor's return value when the action ran; default otherwise.</param>

@@ -1,5 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
-
 namespace Zenlavia.Core;
 
 [Table("audit_log")]

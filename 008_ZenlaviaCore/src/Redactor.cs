@@ -50,7 +50,7 @@ public static class Redactor
         return KeyValue.Replace(text, m => m.Groups[1].Value + m.Groups[2].Value + Mask);
     }
 
-    public static string FormatParameters(IReadOnlyDictionary<string, object>? parameters)
+    public static string FormatParameters(IReadOnlyDictionary<string, object?>? parameters)
     {
         if (parameters is null || parameters.Count == 0) return "";
         return string.Join("; ",
