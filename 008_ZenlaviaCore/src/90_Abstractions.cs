@@ -14,7 +14,7 @@ public interface IVault
 {
     long Store(CredentialRecord meta, ReadOnlySpan<char> secret);
     void UpdateSecret(long credentialId, ReadOnlySpan<char> secret);
-    SecretHandle Fetch(long credentialId);
+    SecretHandle? Fetch(long credentialId);
     void Delete(long credentialId);
     IReadOnlyList<CredentialRecord> List(long? customerId = null);
 }

@@ -13,7 +13,7 @@ public interface IRemoteHost : IAsyncDisposable
     /// parameters may be null when a script takes none; for POSIX scripts PosixParameterOrder
     /// governs argument order.
     /// </summary>
-    Task<RemoteResult> RunAsync(RemoteScript script, IReadOnlyDictionary<string, object>? parameters = null, CancellationToken ct = default);
+    Task<RemoteResult> RunAsync(RemoteScript script, IReadOnlyDictionary<string, object?>? parameters = null, CancellationToken ct = default);
     Task<ConnectionTestResult> TestAsync(CancellationToken ct = default);
 }
 
