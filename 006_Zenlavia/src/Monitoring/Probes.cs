@@ -4,6 +4,12 @@ using Zenlavia.Core;
 namespace Zenlavia.Monitoring;
 
 /// <summary>
+/// One probe's answer. <paramref name="Value"/> is the text stored as the sample's value (a round
+/// trip, a service status, a free-space percent), or the reason a failed probe gives.
+/// </summary>
+public sealed record ProbeResult(bool Ok, string Value);
+
+/// <summary>
 /// Monitoring's network primitives (P4 slice 1): ICMP echo and TCP connect, answering
 /// <see cref="ProbeResult"/> rather than throwing — a host that cannot be reached is reported, not crashed on.
 /// </summary>
@@ -48,4 +54,12 @@ public interface IMonitorClock
 
     /// <summary>Waits <paramref name="delay"/>, observing <paramref name="cancellationToken"/>.</summary>
     Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken);
+}
+
+/// <summary>The wall clock, used everywhere except in tests.</summary>
+public sealed class SystemMonitorClock : IMonitorClock
+{
+    public DateTimeOffset UtcNow => DateTimeOffset.UtcNow;
+
+    public Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken) => Task.Delay(delay, cancellationToken);
 }
