@@ -16,12 +16,12 @@ public sealed class PowerShellHost : IRemoteHost, IAsyncDisposable
     /// </summary>
     private readonly string _address;
     private readonly bool _https;
-    private readonly Func<SecretHandle>? _credential;
+    private readonly Func<SecretHandle?>? _credential;
     private RunspacePool? _pool;
     private readonly SemaphoreSlim _poolLock = new(1, 1);
 
     private PowerShellHost(string name, string address, bool https,
-                           Func<SecretHandle>? credential, HostProtocol protocol)
+                           Func<SecretHandle?>? credential, HostProtocol protocol)
     {
         Name = name;
         _address = address;
@@ -31,24 +31,25 @@ public sealed class PowerShellHost : IRemoteHost, IAsyncDisposable
     }
 
     public static PowerShellHost Local(string name = "This PC")
-        => new(name, "localhost", https: false, null, HostProtocol.Local);
+        => new(name, "localhost", https: false, null, HostProtocol.LocalMachine);
 
     /// <param name="credential">Fetched per connection so it is never stored here.</param>
     public static PowerShellHost WinRm(string name, string address, bool https,
-                                       Func<SecretHandle> credential)
-        => new(name, address, https, credential, HostProtocol.WinRm);
+                                       Func<SecretHandle?> credential)
+        => new(name, address, https, credential, HostProtocol.Windows);
 
     public string Name { get; }
     public HostProtocol Protocol { get; }
-    public bool IsLocal => Protocol == HostProtocol.Local;
+    public bool IsLocal => Protocol == HostProtocol.LocalMachine;
 
     private static InitialSessionState CreateSessionState()
     {
         var state = InitialSessionState.CreateDefault();
 
         // Removes the execution policy as an obstacle for scripts that are already trusted
-        // inside this process.
-        state.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Bypass;
+        // inside this process. Only Windows has execution policies; elsewhere setting one throws.
+        if (OperatingSystem.IsWindows())
+            state.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Bypass;
 
         // A module that is missing on one machine must not stop every later command from
         // importing, so failures are reported per command instead of aborting the pool.
@@ -182,12 +183,12 @@ public sealed class PowerShellHost : IRemoteHost, IAsyncDisposable
             {
                 // Out-String emits string chunks. TrimEnd drops the trailing newline it appends.
                 var text = string.Concat(output.Select(o => o?.BaseObject as string ?? o?.ToString()));
-                return new RemoteResult(!failed, StdOut: "", Text: text.TrimEnd(),
+                return new RemoteResult(!failed, Json: "", StdOut: text.TrimEnd(),
                                         StdErr: errors.ToString().Trim(), Duration: timer.Elapsed);
             }
 
-            // In JSON mode StdOut holds a JSON array and Text is empty. Text mode is the reverse.
-            return new RemoteResult(!failed, StdOut: PsJson.Serialize(output), Text: "",
+            // In JSON mode Json holds a JSON array and StdOut is empty. Text mode is the reverse.
+            return new RemoteResult(!failed, Json: PsJson.Serialize(output), StdOut: "",
                                     StdErr: errors.ToString().Trim(), Duration: timer.Elapsed);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -215,9 +216,8 @@ public sealed class PowerShellHost : IRemoteHost, IAsyncDisposable
         var result = await RunAsync(new RemoteScript(
             Id: "conn.test",
             Title: "Connection test",
-            Danger: DangerLevel.None,
+            Danger: DangerLevel.Read,
             PowerShell: "[pscustomobject]@{ Computer = $env:COMPUTERNAME; Version = $PSVersionTable.PSVersion.ToString(); User = [Environment]::UserName }",
-            Description: null,
             Output: ScriptOutput.Json), ct: ct).ConfigureAwait(false);
 
         if (!result.Ok)

@@ -24,19 +24,19 @@ public sealed class RemoteHostFactory : IRemoteHostFactory
         var name = host.ToString();
 
         // Credentials are fetched from the vault on every connection. Any protocol other than
-        // Local or Ssh gets WinRM.
+        // LocalMachine or Ssh gets WinRM.
         return host.Protocol switch
         {
-            HostProtocol.Local => PowerShellHost.Local(name),
+            HostProtocol.LocalMachine => PowerShellHost.Local(name),
             HostProtocol.Ssh => new SshHost(
                 name, host.Address, host.SshPort,
                 () => host.CredentialId is { } id ? _vault.Fetch(id) : null,
                 _keys,
                 async (addr, fp) =>
                     (await _confirm.ConfirmAsync(new ConfirmationRequest(
-                        "Trust new SSH host key?", DangerLevel.Attention, new[] { addr },
+                        "Trust new SSH host key?", DangerLevel.Read, new[] { addr },
                         $"First connection to {addr}. Host key fingerprint:\n{fp}\n" +
-                        "Only trust it if it matches the server.")).ConfigureAwait(false)).Accepted),
+                        "Only trust it if it matches the server.", null)).ConfigureAwait(false)).Accepted),
             _ => PowerShellHost.WinRm(
                 name, host.Address, host.WinRmHttps,
                 () => host.CredentialId is { } id ? _vault.Fetch(id) : null)

@@ -13,7 +13,7 @@ public static class Scripts
    /// array.
    /// </summary>
    public static readonly RemoteScript SystemInfo = new(
-      "sys.info", "System information", DangerLevel.Safe,
+      "sys.info", "System information", DangerLevel.Read,
       """
       $cs  = Get-CimInstance Win32_ComputerSystem
       $os  = Get-CimInstance Win32_OperatingSystem
@@ -56,7 +56,7 @@ public static class Scripts
    /// DisplayName, or marked SystemComponent, are dropped.
    /// </summary>
    public static readonly RemoteScript InstalledApps = new(
-      "sys.apps", "Installed applications", DangerLevel.Safe,
+      "sys.apps", "Installed applications", DangerLevel.Read,
       """
       $paths = 'HKLM:\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\*',
                'HKLM:\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\*',
@@ -71,7 +71,7 @@ public static class Scripts
    /// Uptime is whole seconds since LastBootUpTime, measured against the remote clock.
    /// </summary>
    public static readonly RemoteScript Uptime = new(
-      "sys.uptime", "Uptime", DangerLevel.Safe,
+      "sys.uptime", "Uptime", DangerLevel.Read,
       """
       $os = Get-CimInstance Win32_OperatingSystem
       [pscustomobject]@{ ComputerName = $env:COMPUTERNAME; LastBoot = $os.LastBootUpTime; UptimeSeconds = [int64]((Get-Date) - $os.LastBootUpTime).TotalSeconds }
@@ -82,7 +82,7 @@ public static class Scripts
    /// them. A service missing from the maps yields empty arrays through @().
    /// </summary>
    public static readonly RemoteScript ListServices = new(
-      "svc.list", "List services", DangerLevel.Safe,
+      "svc.list", "List services", DangerLevel.Read,
       """
       $deps = @{}; $dependents = @{}
       Get-Service -ErrorAction SilentlyContinue | ForEach-Object {
@@ -95,12 +95,12 @@ public static class Scripts
       """);
 
    /// <summary>
-   /// The risk level is Caution only for the exact string "Start". Anything else, including "start"
-   /// in another casing, is Warning. The id is lower-cased, so "Restart" gives "svc.restart".
+   /// The risk level is Change only for the exact string "Start". Anything else, including "start"
+   /// in another casing, is Disruptive. The id is lower-cased, so "Restart" gives "svc.restart".
    /// </summary>
    public static RemoteScript ServiceControlFor(string action) => new(
       "svc." + action.ToLowerInvariant(), action + " service",
-      action == "Start" ? DangerLevel.Caution : DangerLevel.Warning,
+      action == "Start" ? DangerLevel.Change : DangerLevel.Disruptive,
       ServiceControlBody);
 
    /// <summary>
@@ -129,7 +129,7 @@ public static class Scripts
    /// output always describes a single named service.
    /// </summary>
    public static readonly RemoteScript ServiceState = new(
-      "svc.state", "Service state", DangerLevel.Safe,
+      "svc.state", "Service state", DangerLevel.Read,
       """
       param([Parameter(Mandatory)][string]$Name)
       # -Name is a wildcard pattern; a service name is a literal.
@@ -147,7 +147,7 @@ public static class Scripts
    /// clamped to 0–100, and Id 0 is left out.
    /// </summary>
    public static readonly RemoteScript ListProcesses = new(
-      "proc.list", "List processes", DangerLevel.Safe,
+      "proc.list", "List processes", DangerLevel.Read,
       """
       param([ValidateRange(200,5000)][int]$SampleMs = 1000)
       $cores = [Environment]::ProcessorCount
@@ -182,7 +182,7 @@ public static class Scripts
    /// -ErrorAction Stop, so Stopped is returned only on success.
    /// </summary>
    public static readonly RemoteScript StopProcess = new(
-      "proc.stop", "End process", DangerLevel.Warning,
+      "proc.stop", "End process", DangerLevel.Disruptive,
       """
       param([Parameter(Mandatory)][int]$Id)
       Stop-Process -Id $Id -Force -ErrorAction Stop
@@ -196,7 +196,7 @@ public static class Scripts
    /// line up. The header line is skipped, and lines with fewer than 5 parts are ignored.
    /// </summary>
    public static readonly RemoteScript ListSessions = new(
-      "power.sessions", "User sessions", DangerLevel.Safe,
+      "power.sessions", "User sessions", DangerLevel.Read,
       """
       $lines = @(quser 2>$null)
       foreach ($l in ($lines | Select-Object -Skip 1)) {
@@ -215,7 +215,7 @@ public static class Scripts
    /// Scheduled is true only after shutdown.exe succeeded.
    /// </summary>
    public static readonly RemoteScript Restart = new(
-      "power.restart", "Restart computer", DangerLevel.Warning,
+      "power.restart", "Restart computer", DangerLevel.Disruptive,
       """
       param([ValidateRange(0,315360000)][int]$DelaySeconds = 0, [string]$Message = 'Restart requested by ZENLAVIA')
       $msg = ($Message -replace '["\r\n]', ' ')
@@ -229,7 +229,7 @@ public static class Scripts
    /// any result is returned.
    /// </summary>
    public static readonly RemoteScript Shutdown = new(
-      "power.shutdown", "Shut down computer", DangerLevel.Warning,
+      "power.shutdown", "Shut down computer", DangerLevel.Disruptive,
       """
       param([ValidateRange(0,315360000)][int]$DelaySeconds = 0, [string]$Message = 'Shutdown requested by ZENLAVIA')
       $msg = ($Message -replace '["\r\n]', ' ')
@@ -243,7 +243,7 @@ public static class Scripts
    /// false with the exit code instead.
    /// </summary>
    public static readonly RemoteScript AbortShutdown = new(
-      "power.abort", "Abort pending restart", DangerLevel.Caution,
+      "power.abort", "Abort pending restart", DangerLevel.Change,
       """
       & shutdown.exe /a
       [pscustomobject]@{ Aborted = ($LASTEXITCODE -eq 0); Code = $LASTEXITCODE }
@@ -254,7 +254,7 @@ public static class Scripts
    /// success.
    /// </summary>
    public static readonly RemoteScript LogOff = new(
-      "power.logoff", "Log off user", DangerLevel.Warning,
+      "power.logoff", "Log off user", DangerLevel.Disruptive,
       """
       param([Parameter(Mandatory)][int]$SessionId)
       & logoff.exe $SessionId
@@ -267,7 +267,7 @@ public static class Scripts
    /// success.
    /// </summary>
    public static readonly RemoteScript Disconnect = new(
-      "power.disconnect", "Lock (disconnect) session", DangerLevel.Warning,
+      "power.disconnect", "Lock (disconnect) session", DangerLevel.Disruptive,
       """
       param([Parameter(Mandatory)][int]$SessionId)
       & tsdiscon.exe $SessionId
@@ -277,7 +277,7 @@ public static class Scripts
 
    // Wake-on-LAN relay: sent from a host on the target's broadcast domain.
    public static readonly RemoteScript WakeRelay = new(
-      "power.wol-relay", "Wake-on-LAN (relayed)", DangerLevel.Caution,
+      "power.wol-relay", "Wake-on-LAN (relayed)", DangerLevel.Change,
       """
       param([Parameter(Mandatory)][ValidatePattern('^[0-9A-Fa-f]{12}$')][string]$Mac, [string]$Broadcast = '255.255.255.255', [int]$Port = 9)
       $m = [byte[]]::new(6); for ($i = 0; $i -lt 6; $i++) { $m[$i] = [Convert]::ToByte($Mac.Substring($i * 2, 2), 16) }
@@ -296,7 +296,7 @@ public static class Scripts
    /// 25.0.
    /// </summary>
    public static readonly RemoteScript DiskFree = new(
-      "mon.disk", "Disk free", DangerLevel.Safe,
+      "mon.disk", "Disk free", DangerLevel.Read,
       """
       param([Parameter(Mandatory)][ValidatePattern('^[A-Za-z]:?$')][string]$Drive)
       $d = $Drive.Substring(0,1).ToUpper() + ':'
@@ -312,7 +312,7 @@ public static class Scripts
    /// nothing. This script passes a three-minute TimeSpan, which the others do not.
    /// </summary>
    public static readonly RemoteScript QueryEvents = new(
-      "events.query", "Query event log", DangerLevel.Safe,
+      "events.query", "Query event log", DangerLevel.Read,
       """
       param([Parameter(Mandatory)][ValidateSet('System','Application','Security','Setup')][string]$LogName,
             [int[]]$Level, [string]$ProviderName, [int]$EventId, [datetime]$StartTime, [datetime]$EndTime,
@@ -351,7 +351,7 @@ public static class Scripts
    /// 1–720.
    /// </summary>
    public static readonly RemoteScript EventCounts = new(
-      "events.counts", "Critical and error counts (24 h)", DangerLevel.Safe,
+      "events.counts", "Critical and error counts (24 h)", DangerLevel.Read,
       """
       param([ValidateRange(1,720)][int]$Hours = 24)
       $since = (Get-Date).AddHours(-$Hours)
@@ -365,14 +365,14 @@ public static class Scripts
       """);
 
    /// <summary>
-   /// Every preset is Safe, belongs to the "Diagnostics" collection and is marked BuiltIn.
+   /// Every preset is Read, belongs to the "Diagnostics" collection and is marked BuiltIn.
    /// IsGenuinePreset compares the script text exactly. Editing any preset string here makes
    /// previously stored copies no longer count as genuine presets.
    /// </summary>
    private static SavedCommand Preset(string name, string ps, string sh) => new()
    {
       Name = name, Collection = "Diagnostics", BuiltIn = true,
-      Danger = DangerLevel.Safe,
+      Danger = DangerLevel.Read,
       ScriptPs = ps, ScriptSh = sh,
       Description = "Built-in read-only diagnostic."
    };
@@ -412,7 +412,7 @@ public static class Scripts
       new()
       {
          Name = "Connectivity diagnostics", Collection = "Diagnostics", BuiltIn = true,
-         Danger = DangerLevel.Safe,
+         Danger = DangerLevel.Read,
          Description = "Ping and TCP check to a target from the remote host.",
          ScriptPs = """
             param([string]$Target = 'www.microsoft.com', [int]$Port = 443)
@@ -435,8 +435,10 @@ public static class Scripts
       && Presets.Any(p => string.Equals(p.ScriptPs, c.ScriptPs, StringComparison.Ordinal)
          && string.Equals(p.ScriptSh, c.ScriptSh, StringComparison.Ordinal));
 
-   /// <summary>A saved command wrapped for execution; empty shell text leaves the shell script unset.</summary>
+   /// <summary>A saved command wrapped for execution; empty shell text leaves the shell script unset. The shell
+   /// body gets the PS param block's values as $1..$n in declaration order, the order the form is built in.</summary>
    public static RemoteScript FromCommand(SavedCommand c) =>
       new("cmd." + (c.BuiltIn ? "builtin" : "user"), c.Name, c.Danger, c.ScriptPs,
-         string.IsNullOrWhiteSpace(c.ScriptSh) ? null : c.ScriptSh, ScriptOutput.Text);
+         string.IsNullOrWhiteSpace(c.ScriptSh) ? null : c.ScriptSh, ScriptOutput.Text,
+         ScriptParameters.Parse(c.ScriptPs, out _).Select(p => p.Name).ToList());
 }

@@ -14,12 +14,12 @@ public sealed class SshHost : IRemoteHost, IAsyncDisposable
 {
     private readonly string _address;
     private readonly int _port;
-    private readonly Func<SecretHandle> _credential;
+    private readonly Func<SecretHandle?> _credential;
     private readonly IHostKeyStore _keys;
     private readonly Func<string, string, Task<bool>> _trustNewKey;
     private SshClient? _client;
 
-    public SshHost(string name, string address, int port, Func<SecretHandle> credential, IHostKeyStore keys, Func<string, string, Task<bool>> trustNewKey)
+    public SshHost(string name, string address, int port, Func<SecretHandle?> credential, IHostKeyStore keys, Func<string, string, Task<bool>> trustNewKey)
     {
         Name = name;
         _address = address;
@@ -63,22 +63,27 @@ public sealed class SshHost : IRemoteHost, IAsyncDisposable
         // fresh connect.
         if (_client is { IsConnected: true })
             return _client;
-        var cred = _credential();
-        // An empty secret selects private-key authentication. Any other value is used as the
-        // password.
-        AuthenticationMethod auth = cred.Plaintext.Length switch
-        {
-            0 => new PrivateKeyAuthenticationMethod((string?)null),
-            _ => new PasswordAuthenticationMethod(null, cred.Plaintext),
-        };
-        var client = new SshClient(new ConnectionInfo(_address, _port, null, auth));
+        using var cred = _credential() ?? throw new InvalidOperationException($"Set a credential for {Name} to connect over SSH.");
+        // A credential of kind SshPrivateKey holds the key text (OpenSSH/PEM) as its secret, as
+        // FileService reads it. Any other kind is used as the password.
+        AuthenticationMethod auth = cred.Kind == CredentialKind.SshPrivateKey
+            ? new PrivateKeyAuthenticationMethod(cred.UserName, new PrivateKeyFile(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(cred.RevealForApi()))))
+            : new PasswordAuthenticationMethod(cred.UserName, cred.RevealForApi());
+        var client = new SshClient(new ConnectionInfo(_address, _port, cred.UserName, auth));
         client.HostKeyReceived += (_, e) =>
         {
             // The fingerprint is SHA-256, base64 with the '=' padding removed. It must match the
             // stored string exactly, "SHA256:" prefix included.
             var presented = "SHA256:" + Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(e.HostKey)).TrimEnd('=');
             var expected = _keys.Get(_address, _port);
-            // A host with no stored fingerprint is rejected, so the connection fails.
+            // A host with no stored fingerprint is pinned on its first key once the person accepts
+            // it (Connect runs on Task.Run, so blocking here does not block the UI); a declined
+            // prompt or a changed key is rejected, so the connection fails.
+            if (expected is null && _trustNewKey(_address, presented).GetAwaiter().GetResult())
+            {
+                _keys.Set(_address, _port, presented);
+                expected = presented;
+            }
             e.CanTrust = expected is not null && expected == presented;
         };
         await Task.Run(() => client.Connect(), ct).ConfigureAwait(false);
@@ -103,8 +108,8 @@ public sealed class SshHost : IRemoteHost, IAsyncDisposable
             var stderr = Redactor.Redact(cmd.Error ?? "");
             // JSON output is trimmed only at the end, so leading content stays intact.
             return script.Output == ScriptOutput.Text
-                ? new RemoteResult(ok, StdOut: stdout.Trim(), JsonOutput: "", StdErr: stderr.Trim(), sw.Elapsed)
-                : new RemoteResult(ok, StdOut: "", JsonOutput: stdout.TrimEnd(), StdErr: stderr.Trim(), sw.Elapsed);
+                ? new RemoteResult(ok, Json: "", StdOut: stdout.Trim(), StdErr: stderr.Trim(), sw.Elapsed)
+                : new RemoteResult(ok, Json: stdout.TrimEnd(), StdOut: "", StdErr: stderr.Trim(), sw.Elapsed);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (SshAuthenticationException) { return RemoteResult.Fail("SSH authentication failed. Check the user name, password or key.", sw.Elapsed); }
@@ -113,7 +118,7 @@ public sealed class SshHost : IRemoteHost, IAsyncDisposable
 
     public async Task<ConnectionTestResult> TestAsync(CancellationToken ct = default)
     {
-        var r = await RunAsync(new RemoteScript("conn.test", "Connection test", DangerLevel.ReadOnly, posix: "uname -sn; id -un", output: ScriptOutput.Text), ct: ct).ConfigureAwait(false);
+        var r = await RunAsync(new RemoteScript("conn.test", "Connection test", DangerLevel.Read, PowerShell: "", Posix: "uname -sn; id -un", Output: ScriptOutput.Text), ct: ct).ConfigureAwait(false);
         // uname and id print on separate lines. They are joined with a space so the message fits
         // on one line.
         return r.Ok ? new ConnectionTestResult(true, "Connected: " + r.StdOut.Replace('\n', ' ')) : new ConnectionTestResult(false, r.StdErr);
