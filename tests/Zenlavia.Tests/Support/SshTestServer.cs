@@ -35,10 +35,11 @@ public static class SshTestServer
         File.SetUnixFileMode($"{dir}/authorized_keys", (UnixFileMode)0b110_100_100);
         var fingerprint = Run("ssh-keygen", $"-l -E sha256 -f {dir}/host_key.pub").Split(' ')[1];
 
-        // The test user is made once on this machine; its password is new for every run.
+        // The test user is made once on this machine. Its password is fixed, so that test runs side by side don't
+        // reset it under each other; only this loopback server, which allows no other user, takes it.
         if (Run("id", $"-u {User}", check: false).Length == 0)
             Run("useradd", $"-m -s /bin/sh {User}");
-        var password = "Zl-" + Guid.NewGuid().ToString("N")[..16];
+        const string password = "Zl-loopback-test-only";
         Run("chpasswd", "", input: $"{User}:{password}\n");
         Directory.CreateDirectory("/run/sshd");
 
