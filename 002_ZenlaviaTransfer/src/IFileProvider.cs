@@ -13,7 +13,7 @@ public interface IFileProvider
     /// </summary>
     char Separator { get; }
     Task<IReadOnlyList<FileEntry>> ListAsync(string path, CancellationToken ct = default);
-    Task<FileEntry> StatAsync(string path, CancellationToken ct = default);
+    Task<FileEntry?> StatAsync(string path, CancellationToken ct = default);
     /// <summary>
     /// Reading and writing start at the given byte offset.
     /// </summary>

@@ -46,9 +46,9 @@ public sealed class InMemoryTransferStore : ITransferStore
             // Completed or other terminal states are left out; each result is a copy, so editing
             // it changes nothing stored.
             return _records.Values
-                .Where(r => r.State is TransferState.Pending
-                                    or TransferState.Active
-                                    or TransferState.Failed)
+                .Where(r => r.State is TransferState.Queued
+                                    or TransferState.Running
+                                    or TransferState.Paused)
                 .OrderBy(r => r.Id)
                 .Select(Clone)
                 .ToList();

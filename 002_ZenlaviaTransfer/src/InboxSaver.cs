@@ -26,7 +26,7 @@ public static class InboxSaver
     /// read.</param>
     public static async Task<IReadOnlyList<SavedFile>> SaveAsync(
         IEnumerable<InboxItem> items, string inDir, string destFolder, bool deleteFromDrop,
-        IReadOnlyDictionary<string, string> hostHashes,
+        IReadOnlyDictionary<string, string>? hostHashes,
         IProgress<StageProgress> progress, CancellationToken ct)
     {
         // Rejects relative paths so GetFullPath cannot resolve them against the process's current

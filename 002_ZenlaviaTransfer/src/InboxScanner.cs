@@ -30,13 +30,14 @@ public static class InboxScanner
 
     /// <summary>
     /// Whether a name at the top level is part of the protocol rather than data:
-    /// result.json, robocopy.log, zenlavia-ping.txt, and recv- files ending in .json or .log.
+    /// result.json, robocopy.log, zenlavia-ping.txt, started.txt, and recv- files ending in .json or .log.
     /// Matched case-insensitively.
     /// </summary>
     public static bool IsControlFile(string topLevelName) =>
         topLevelName.Equals("result.json", StringComparison.OrdinalIgnoreCase)
         || topLevelName.Equals("robocopy.log", StringComparison.OrdinalIgnoreCase)
         || topLevelName.Equals("zenlavia-ping.txt", StringComparison.OrdinalIgnoreCase)
+        || topLevelName.Equals("started.txt", StringComparison.OrdinalIgnoreCase)
         || (topLevelName.StartsWith("recv-", StringComparison.OrdinalIgnoreCase)
             && (topLevelName.EndsWith(".json", StringComparison.OrdinalIgnoreCase)
                 || topLevelName.EndsWith(".log", StringComparison.OrdinalIgnoreCase)));
@@ -153,4 +154,4 @@ public static class InboxScanner
 /// <summary>
 /// One row of a save: where the file went and its checksum, or why it was not saved.
 /// </summary>
-public sealed record SavedFile(string RelPath, string SavedAs, long Size, string Sha256, bool Verified, string Problem);
+public sealed record SavedFile(string RelPath, string? SavedAs, long Size, string? Sha256, bool Verified, string? Problem);

@@ -191,5 +191,5 @@ public sealed class SftpFileProvider : IFileProvider
         FullPath: f.FullName,
         IsDirectory: f.IsDirectory,
         Size: f.IsDirectory ? 0 : f.Length,
-        LastWriteTimeUtc: f.LastWriteTimeUtc);
+        ModifiedUtc: f.LastWriteTimeUtc);
 }

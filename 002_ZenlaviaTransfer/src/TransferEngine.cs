@@ -82,7 +82,7 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
     /// same provider. Case-insensitive for a case-insensitive volume exactly so that
     /// <c>movie.mkv</c> and <c>MOVIE.MKV</c> are caught too — and the one dangerous way this was
     /// reachable. Two panes showing the same folder let you select a file and press F5 with the
-    /// same pane as the target. The job then copies into its own <c>.{id}.part</c> and replaces the
+    /// same pane as the target. The job then copies into its own part file and replaces the
     /// original with it, so the original silently becomes a byte-for-byte copy of itself — and if
     /// the destination is case-insensitive, the replace collapses onto itself. Either way the file
     /// is destroyed with no error.
@@ -188,7 +188,7 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
                 };
                 lock (_gate)
                 {
-                    record.State = TransferState.Pending;
+                    record.State = TransferState.Queued;
                     _entries[record.Id] = entry;
                     _queue.AddLast(entry);
                 }
@@ -222,7 +222,7 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
             job = entry.Job;
             switch (job.State)
             {
-                case TransferState.Pending:
+                case TransferState.Queued:
                     _queue.Remove(entry);
                     job.Record.State = TransferState.Paused;
                     break;
@@ -252,7 +252,7 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
             }
 
             job = entry.Job;
-            job.Record.State = TransferState.Pending;
+            job.Record.State = TransferState.Queued;
             _queue.AddLast(entry);
         }
 
@@ -282,7 +282,7 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
                 case TransferState.Running when entry.Stop == StopReason.Pause:
                     entry.Stop = StopReason.Cancel;
                     return true;
-                case TransferState.Pending:
+                case TransferState.Queued:
                 case TransferState.Paused:
                     _queue.Remove(entry);
                     break;
@@ -378,7 +378,7 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
             SourceUri = source.Uri,
             DestUri = destination.Uri,
             Size = size,
-            State = TransferState.Pending,
+            State = TransferState.Queued,
             StartMs = Now()
         };
         record.Id = _store.Add(record);
@@ -496,8 +496,8 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
         {
             if (entry.Started)
             {
-                await entry.Destination.Provider.DeleteAsync(PartFiles.PartPath(entry.Destination.Path)).ConfigureAwait(false);
-                try { await entry.Destination.Provider.DeleteAsync(PartFiles.MapPath(entry.Destination.Path)).ConfigureAwait(false); } catch (Exception) { }
+                await entry.Destination.Provider.DeleteAsync(PartFiles.PartPath(entry.Destination.Path), false).ConfigureAwait(false);
+                try { await entry.Destination.Provider.DeleteAsync(PartFiles.MapPath(entry.Destination.Path), false).ConfigureAwait(false); } catch (Exception) { }
             }
         }
         catch (Exception)
@@ -512,6 +512,7 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
             job.Eta = null;
             try { Persist(job); } catch (Exception) { }
             Raise(JobChanged, job);
+            Raise(JobCompleted, job);
             entry.Done.TrySetResult(job);
         }
     }

@@ -41,7 +41,7 @@ public static class SyncPlanner
         foreach ((string relative, FileEntry entry) in sourceItems)
         {
             ct.ThrowIfCancellationRequested();
-            if (!destination.TryGetValue(relative, out FileEntry dest))
+            if (!destination.TryGetValue(relative, out FileEntry? dest))
             {
                 creates.Add(new SyncOperation(SyncKind.Add, relative, entry.IsDirectory, entry.Size));
             }
@@ -265,5 +265,5 @@ public sealed class TransferJob
 
     public string? Hash => Record.Hash;
 
-    public string? Error => Record.Error;
+    public string Error => Record.Error;
 }
