@@ -60,7 +60,7 @@ public sealed class CommandCentreService
         ScriptParameters.Parse(c.ScriptPs, out var error);
         if (error is not null) throw new ArgumentException("PowerShell syntax error: " + error);
         // Raising the level here means a stored user command never sits below CAUTION.
-        if (c.Danger < DangerLevel.Caution) c.Danger = DangerLevel.Caution;  // every command logs at least CAUTION
+        if (c.Danger < DangerLevel.Change) c.Danger = DangerLevel.Change;  // every command logs at least CAUTION
         return hc.Repo.Save(c);
     }
 
@@ -96,11 +96,11 @@ public sealed class CommandCentreService
             preset ? "cmd.builtin" : "cmd.user",
             hosts.Count == 1 ? $"Run \"{command.Name}\" on {hosts[0]}" : $"Run \"{command.Name}\" on {hosts.Count} hosts",
             // The preset's own registered level; a user command is at least CAUTION.
-            preset ? command.Danger : command.Danger < DangerLevel.Caution ? DangerLevel.Caution : command.Danger,
+            preset ? command.Danger : command.Danger < DangerLevel.Change ? DangerLevel.Change : command.Danger,
             hosts.Select(Workspace.Target).ToList(), parameters, "run",
-            Confirmable: !preset,    // presets ask for nothing; user commands can
-            AskReason: false,
-            AutonomousSafe: false);
+            IsUserScript: !preset,    // presets ask for nothing; user commands can
+            PublicRange: false,
+            Quiet: false);
 
         // The run row is inserted only inside the gate callback, so a run the gate refuses or
         // cancels leaves no history entry and the returned Run stays null.

@@ -102,7 +102,7 @@ public sealed class ConnectionLibrary
         // The delete runs only if the gate allows it. Outcome.Executed tells whether the row was
         // removed.
         var outcome = await _ws.Gate.RunAsync(new ActionRequest("host.delete", $"Delete {h} from the library",
-            DangerLevel.DeletesData, [Workspace.Target(h)], null, "", false, false, false), _ =>
+            DangerLevel.Disruptive, [Workspace.Target(h)], null, "", false, false, false), _ =>
             {
                 _ws.Repo.Delete<ManagedHost>(h.Id);
                 return Task.FromResult(true);
@@ -277,7 +277,7 @@ public sealed class ConnectionLibrary
 
             // Any protocol other than "ssh", including a blank one, means RDP. A port that is
             // missing, not a number or 0 falls back to 3389 or 22.
-            var protocol = V("protocol").ToLowerInvariant() == "ssh" ? HostProtocol.Ssh : HostProtocol.Rdp;
+            var protocol = V("protocol").ToLowerInvariant() == "ssh" ? HostProtocol.Ssh : HostProtocol.Windows;
             int port = int.TryParse(V("port"), out var p) ? p : 0;
             var host = new ManagedHost
             {
@@ -287,7 +287,7 @@ public sealed class ConnectionLibrary
                 Folder = V("folder"),
                 Tags = V("tags"),
                 Protocol = protocol,
-                RdpPort = protocol == HostProtocol.Rdp && port > 0 ? port : 3389,
+                RdpPort = protocol == HostProtocol.Windows && port > 0 ? port : 3389,
                 SshPort = protocol == HostProtocol.Ssh && port > 0 ? port : 22,
                 MacAddress = V("mac")
             };

@@ -36,14 +36,14 @@ public sealed class DiscoveryService
         {
             this.workspace.Audit.Append(new AuditEntry { Technician = this.workspace.Technician.Name, CustomerId = customerId,
                 Hosts = rangeText, Action = "discovery.scan", Result = "Refused: " + e.Message });
-            return new GateOutcome<ScanSummary>(Zenlavia.Core.GateStatus.Denied, null, e.Message);
+            return new GateOutcome<ScanSummary>(Zenlavia.Core.GateStatus.Refused, null, e.Message);
         }
 
         var request = new ActionRequest(
-            "discovery.scan", $"Scan {range} ({range.Count} addresses)", DangerLevel.Normal,
+            "discovery.scan", $"Scan {range} ({range.Count} addresses)", DangerLevel.Read,
             new[] { new ActionTarget(null, range.ToString(), customerId) },
             new Dictionary<string, object?> { ["Range"] = range.ToString(), ["Addresses"] = range.Count },
-            category: "scan", streamsOutput: false, touchesPublicNetwork: range.IsPublic, affectsClient: false);
+            Verb: "scan", IsUserScript: false, PublicRange: range.IsPublic, Quiet: false);
 
         return await this.workspace.Gate.RunAsync<ScanSummary>(request, async c =>
         {
@@ -95,7 +95,7 @@ public sealed class DiscoveryService
         // matched as a whole entry.
         var protocol = d.OpenPorts.Split(',', StringSplitOptions.TrimEntries).Contains("22") && !d.OpenPorts.Contains("3389")
             ? HostProtocol.Ssh
-            : HostProtocol.Winrm;
+            : HostProtocol.Windows;
         // A dotted hostname gives its first label as the display name, while the full hostname
         // stays the address. With no hostname, the IP is used for both.
         var host = new ManagedHost
@@ -128,14 +128,14 @@ public sealed class DiscoveryService
         // A MAC address normalizes to 12 hex digits. Anything else, including an empty or missing
         // MAC, is refused before the gate, so nothing is audited or sent.
         if (mac.Length != 12)
-            return new GateOutcome<string>(Zenlavia.Core.GateStatus.Denied, null,
+            return new GateOutcome<string>(Zenlavia.Core.GateStatus.Refused, null,
                 $"{target} has no MAC address. Scan its network or enter the MAC in the host settings.");
 
         var request = new ActionRequest(
-            "power.wol", $"Wake {target}" + (relay is null ? "" : $" via {relay}"), DangerLevel.Elevated,
+            "power.wol", $"Wake {target}" + (relay is null ? "" : $" via {relay}"), DangerLevel.Change,
             new[] { Workspace.Target(target) },
             new Dictionary<string, object?> { ["Mac"] = mac, ["Relay"] = relay?.ToString() },
-            streamsOutput: false, touchesPublicNetwork: false, affectsClient: false);
+            IsUserScript: false, PublicRange: false, Quiet: false);
 
         return await this.workspace.Gate.RunAsync(request, async c =>
         {
@@ -148,7 +148,7 @@ public sealed class DiscoveryService
                 // tried. It does not confirm that the device woke.
                 foreach (var b in BroadcastAddresses(target))
                 {
-                    await WakeOnLan.SendAsync(mac, b, ct: c).ConfigureAwait(false);
+                    await WakeOnLan.SendAsync(mac, b, cancellationToken: c).ConfigureAwait(false);
                     sent++;
                 }
                 return $"Magic packet sent to {sent} broadcast address(es).";
@@ -170,6 +170,6 @@ public sealed class DiscoveryService
         // The directed broadcast is added only for an IPv4 literal. A hostname address or an IPv6
         // address gets just the limited broadcast.
         if (IPAddress.TryParse(target.Address, out var ip) && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-            yield return WakeOnLan.DirectedBroadcast(ip);   // assumes /24, the common site LAN
+            yield return WakeOnLan.DirectedBroadcast(ip, 24);   // assumes /24, the common site LAN
     }
 }

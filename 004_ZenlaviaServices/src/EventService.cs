@@ -24,9 +24,9 @@ public sealed class EventService(Workspace ws)
         {
             try
             {
-                // RDP hosts get an explanatory status instead of a query, so they still show in
+                // SSH hosts get an explanatory status instead of a query, so they still show in
                 // the results.
-                if (h.Protocol == HostProtocol.Rdp)
+                if (h.Protocol == HostProtocol.Ssh)
                 {
                     return new HostEventResult(h, Array.Empty<EventRecordInfo>(), "Event logs are available for Windows hosts.");
                 }
@@ -103,8 +103,8 @@ public sealed class EventService(Workspace ws)
     /// <summary>Fleet dashboard: per-host Critical/Error/Warning counts over the recent window. Unreachable hosts surface, not omitted.</summary>
     public async Task<List<EventCount>> DashboardAsync(IReadOnlyList<ManagedHost> hosts, int hours = 24, CancellationToken ct = default)
     {
-        // RDP hosts are left out here, so they appear neither as counts nor as unreachable.
-        var all = await Task.WhenAll(hosts.Where(h => h.Protocol != HostProtocol.Rdp).Select(async h =>
+        // SSH hosts are left out here, so they appear neither as counts nor as unreachable.
+        var all = await Task.WhenAll(hosts.Where(h => h.Protocol != HostProtocol.Ssh).Select(async h =>
         {
             try
             {

@@ -32,8 +32,8 @@ public sealed class FileService : IAsyncDisposable
         // The file name is taken from the last '|'-separated segment of the source URI.
         Engine.JobCompleted += (_, job) => ws.Notifier.Notify(new()
         {
-            Severity = job.State == TransferState.Succeeded ? Severity.Success : Severity.Warning,
-            Title = job.State == TransferState.Succeeded ? "Transfer complete" : $"Transfer {job.State.ToString().ToLowerInvariant()}",
+            Severity = job.State == TransferState.Completed ? Severity.Info : Severity.Warning,
+            Title = job.State == TransferState.Completed ? "Transfer complete" : $"Transfer {job.State.ToString().ToLowerInvariant()}",
             Body = Path.GetFileName(job.SourceUri.Split('|').Last()) + (job.Verified ? " (verified)" : "") + (job.Error.Length > 0 ? ": " + job.Error : "")
         });
     }
@@ -41,7 +41,7 @@ public sealed class FileService : IAsyncDisposable
     public static string KeyFor(ManagedHost h, string share = "C$") => h.Protocol switch
     {
         HostProtocol.Ssh => $"sftp:{h.Id}",
-        HostProtocol.Local => LocalKey,
+        HostProtocol.LocalMachine => LocalKey,
         _ => $"smb:{h.Id}:{share}"
     };
     /// <summary>Resume transfers that were active when the application last closed. Call once at start-up.</summary>
@@ -65,7 +65,7 @@ public sealed class FileService : IAsyncDisposable
     }
     private IFileProvider Create(ManagedHost h, string share) => h.Protocol switch
     {
-        HostProtocol.Local => _providers[LocalKey],
+        HostProtocol.LocalMachine => _providers[LocalKey],
         HostProtocol.Ssh => SshProvider(h),
         _ => SmbProvider(h, share)
     };
@@ -73,7 +73,7 @@ public sealed class FileService : IAsyncDisposable
     {
         using SecretHandle? secret = h.CredentialId is { } id ? _ws.Vault.Fetch(id) : null;
         if (secret is null) throw new InvalidOperationException($"Set a credential for {h} to browse its files.");
-        AuthenticationMethod auth = secret.Kind != CredentialKind.PrivateKey
+        AuthenticationMethod auth = secret.Kind != CredentialKind.SshPrivateKey
             ? new PasswordAuthenticationMethod(secret.UserName, secret.RevealForApi())
             : new PrivateKeyAuthenticationMethod(secret.UserName, new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(secret.RevealForApi()))));
         var client = new SftpClient(new ConnectionInfo(h.Address, h.SshPort, secret.UserName, auth) { Timeout = TimeSpan.FromSeconds(15) });
@@ -135,13 +135,13 @@ public sealed class FileService : IAsyncDisposable
         var overwrites = await dst.Provider.StatAsync(dstPath).ConfigureAwait(false) is not null;
         var request = new ActionRequest("file.copy",
             overwrites ? $"Overwrite {dstPath} on {dstHost} with {srcPath} from {srcHost}" : $"Copy {srcPath} from {srcHost} to {dstPath} on {dstHost}",
-            overwrites ? DangerLevel.Review : DangerLevel.Standard, [Workspace.Target(dstHost)],
+            overwrites ? DangerLevel.Change : DangerLevel.Change, [Workspace.Target(dstHost)],
             new Dictionary<string, object>
             {
                 ["Source"] = $"{srcHost}:{srcPath}",
                 ["Destination"] = $"{dstHost}:{dstPath}",
                 ["Overwrite"] = overwrites
-            }, resource: "");
+            });
         var outcome = await _ws.Gate.RunAsync(request, async ct =>
         {
             if (!isFolder) return await Engine.EnqueueAsync(src, dst, ct).ConfigureAwait(false);
@@ -163,8 +163,8 @@ public sealed class FileService : IAsyncDisposable
     {
         var request = new ActionRequest("file.delete",
             $"Delete {(entry.IsDirectory ? "folder" : "file")} {entry.FullPath} on {h}",
-            entry.IsDirectory ? DangerLevel.Blocking : DangerLevel.Review, [Workspace.Target(h)],
-            new Dictionary<string, object> { ["Path"] = entry.FullPath }, resource: "delete");
+            entry.IsDirectory ? DangerLevel.Disruptive : DangerLevel.Change, [Workspace.Target(h)],
+            new Dictionary<string, object> { ["Path"] = entry.FullPath }, Verb: "delete");
         return _ws.Gate.RunAsync(request, async ct => { await Get(h, share).DeleteAsync(entry.FullPath, entry.IsDirectory, ct).ConfigureAwait(false); return true; });
     }
     /// <summary>Rename within the same folder; the name must stay local.</summary>
@@ -176,15 +176,15 @@ public sealed class FileService : IAsyncDisposable
     }
     private Task<GateOutcome<bool>> RenameCoreAsync(ManagedHost h, string path, string newName, string share)
     {
-        var request = new ActionRequest("file.rename", $"Rename {path} to {newName} on {h}", DangerLevel.Review,
-            [Workspace.Target(h)], new Dictionary<string, object> { ["From"] = path, ["To"] = newName }, resource: "");
+        var request = new ActionRequest("file.rename", $"Rename {path} to {newName} on {h}", DangerLevel.Change,
+            [Workspace.Target(h)], new Dictionary<string, object> { ["From"] = path, ["To"] = newName });
         return _ws.Gate.RunAsync(request, async ct => { await Get(h, share).RenameAsync(path, newName, ct).ConfigureAwait(false); return true; });
     }
     /// <summary>Move a file or folder to an arbitrary destination path after confirmation.</summary>
     public Task<GateOutcome<bool>> MoveAsync(ManagedHost h, string path, string newPath, string share = "C$")
     {
-        var request = new ActionRequest("file.move", $"Move {path} to {newPath} on {h}", DangerLevel.Review,
-            [Workspace.Target(h)], new Dictionary<string, object> { ["From"] = path, ["To"] = newPath }, resource: "");
+        var request = new ActionRequest("file.move", $"Move {path} to {newPath} on {h}", DangerLevel.Change,
+            [Workspace.Target(h)], new Dictionary<string, object> { ["From"] = path, ["To"] = newPath });
         return _ws.Gate.RunAsync(request, async ct => { await Get(h, share).MoveAsync(path, newPath, ct).ConfigureAwait(false); return true; });
     }
     /// <summary>Run a mirror plan after the operator approves it, including any deletions on the destination.</summary>
@@ -193,8 +193,8 @@ public sealed class FileService : IAsyncDisposable
         // Deletions raise the confirmation to blocking; a plan with none only needs review.
         var deletes = plan.Count(p => p.Kind == SyncKind.Delete);
         var request = new ActionRequest("file.sync", $"Mirror {srcDir} on {src} to {dstDir} on {dst}: {plan.Count} changes, {deletes} deletions",
-            deletes > 0 ? DangerLevel.Blocking : DangerLevel.Review, [Workspace.Target(dst)],
-            new Dictionary<string, object> { ["Source"] = srcDir, ["Destination"] = dstDir, ["Operations"] = plan.Count, ["Deletes"] = deletes }, resource: "sync");
+            deletes > 0 ? DangerLevel.Disruptive : DangerLevel.Change, [Workspace.Target(dst)],
+            new Dictionary<string, object> { ["Source"] = srcDir, ["Destination"] = dstDir, ["Operations"] = plan.Count, ["Deletes"] = deletes }, Verb: "sync");
         return _ws.Gate.RunAsync(request, async ct =>
         {
             // Passes null for the fifth argument of ApplyAsync.
@@ -218,7 +218,7 @@ public sealed class FileService : IAsyncDisposable
 /// <summary>
 /// What a finished scan found and changed, also used as its audit summary.
 /// </summary>
-public sealed record ScanSummary(ScanRecord Scan, int Added, int Updated, int Offline, IReadOnlyList<MergedDevice> Hits) : IAuditSummary
+public sealed record ScanSummary(ScanRecord Scan, int Added, int Updated, int Offline, IReadOnlyList<Device> Hits) : IAuditSummary
 {
     public string AuditSummary
         => $"{Hits.Count} found, {Added} new, {Updated} known, {Offline} offline";

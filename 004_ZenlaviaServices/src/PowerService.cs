@@ -77,7 +77,7 @@ public sealed class PowerService
 
         var desc = hosts.Count == 1 ? $"{Title(action)} {hosts[0]}" : $"{Title(action)} {hosts.Count} computers";
         var outcome = await (gate ?? hb.Gate).RunAsync(new ActionRequest(script.Id, desc, script.Danger,
-            Targets: hosts.Select(Workspace.Target).ToList(), Parameters: p, ExecutedCommand: verb),
+            Targets: hosts.Select(Workspace.Target).ToList(), Parameters: p, Verb: verb),
             async c =>
             {
                 // Every record is inserted before the first host runs, so the history lists the
@@ -101,7 +101,7 @@ public sealed class PowerService
                 }
                 // Any failed host fails the whole run. The error text is the StdErr of the last
                 // host run.
-                return failed.Count == 0 ? last : RemoteResult.Fail("Failed on " + string.Join(", ", failed) + ": " + last.StdErr);
+                return failed.Count == 0 ? last : RemoteResult.Fail("Failed on " + string.Join(", ", failed) + ": " + last.StdErr, TimeSpan.Zero);
             }, ct).ConfigureAwait(false);
 
         // Tracking starts only if the gate actually ran, and only for hosts whose restart command

@@ -18,7 +18,7 @@ public sealed class RecordingService
 
     /// <summary>Shows the people on the remote computer a message that the session is being recorded.</summary>
     public static readonly RemoteScript NoticeScript = new(
-        "rec.notice", "Recording notice", DangerLevel.ConfigRead,
+        "rec.notice", "Recording notice", DangerLevel.Read,
         """
         param([Parameter(Mandatory)][string]$Text)
         & msg.exe * /TIME:60 ($Text -replace '["\r\n]', ' ')
@@ -118,7 +118,7 @@ public sealed class RecordingService
                 CustomerId = host.CustomerId,
                 Hosts = host.ToString(),
                 Action = "rec.notice",
-                Danger = DangerLevel.ConfigRead,
+                Danger = DangerLevel.Read,
                 Result = result,
             });
             if (result != "Delivered")

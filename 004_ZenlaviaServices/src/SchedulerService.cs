@@ -90,13 +90,13 @@ public sealed partial class SchedulerService : IAsyncDisposable
 
         // A kind other than power is taken as a command here; command is set only for "command",
         // so any other kind fails at the null dereference.
-        var danger = s.Kind == "power" ? DangerLevel.RemoteChange : command!.Danger;
+        var danger = s.Kind == "power" ? DangerLevel.Change : command!.Danger;
         var action = new ActionRequest("schedule.create",
             $"Schedule \"{s.Name}\" ({(command is null ? $"{s.Kind} {s.Payload}" : $"command {command.Name}")}) at " +
             $"{Time.FromMs(s.RunAtMs).ToLocalTime():g}",
             danger, hosts.Select(Workspace.Target).ToList(),
-            ForDisplay(s.Kind, s.Payload, s.Recurrence, command, values), Section: "schedule",
-            Unattended: s.Kind == "command");
+            ForDisplay(s.Kind, s.Payload, s.Recurrence, command, values), Verb: "schedule",
+            IsUserScript: s.Kind == "command");
         return await _ws.Gate.RunAsync(action, async c =>
         {
             // A one-time restart due within a day is handed to the machines now, with its delay, and the
@@ -167,9 +167,9 @@ public sealed partial class SchedulerService : IAsyncDisposable
             _ws.Repo.Execute("UPDATE schedules SET enabled=0 WHERE id=@id", new { id = current.Id });
             _ws.Audit.Append(new() { Technician = _ws.Technician.Name, CustomerId = current.CustomerId,
                 Hosts = string.Join(", ", targets.Select(t => t.Name)), Action = "schedule.disable",
-                Danger = DangerLevel.Caution, Parameters = $"Schedule={current.Name}", Result = "OK" });
+                Danger = DangerLevel.Change, Parameters = $"Schedule={current.Name}", Result = "OK" });
             current.Enabled = false;
-            return new GateOutcome<Schedule>(GateStatus.Succeeded, current, "OK");
+            return new GateOutcome<Schedule>(GateStatus.Executed, current, "OK");
         }
 
         // A once-only schedule that has already run stays off: editing is the way to do something different.
@@ -177,7 +177,7 @@ public sealed partial class SchedulerService : IAsyncDisposable
         // Because && binds tighter than ||, this reads as two separate once-only checks: the
         // schedule already ran, or its time has passed.
         if (current.Recurrence == Recurrence.None && current.LastRunMs is not null || current.Recurrence == Recurrence.None && current.RunAtMs <= now)
-            return new GateOutcome<Schedule>(GateStatus.ValidationFailed, current,
+            return new GateOutcome<Schedule>(GateStatus.Refused, current,
                 $"This one-time schedule has already run or its time has passed. Create a new schedule instead.");
 
         // A recurring schedule whose time has passed resumes at its next occurrence after now,
@@ -193,16 +193,16 @@ public sealed partial class SchedulerService : IAsyncDisposable
         }
         // Switching a command on is never below Caution, even for a harmless command, because it
         // then runs unattended.
-        var danger = current.Kind == "power" ? DangerLevel.RemoteChange
-                   : command!.Danger < DangerLevel.Caution ? DangerLevel.Caution : command.Danger;
+        var danger = current.Kind == "power" ? DangerLevel.Change
+                   : command!.Danger < DangerLevel.Change ? DangerLevel.Change : command.Danger;
         // A power schedule records an empty fingerprint, since only a command has scripts to
         // compare.
         var approved = command is null ? "" : CommandFingerprint(command);
         var approver = _ws.Technician.Name;
         var action = new ActionRequest("schedule.enable",
             $"Switch on schedule \"{current.Name}\" ({(command is null ? $"{current.Kind} {current.Payload}" : $"command {command.Name}")}), next run {Time.FromMs(runAt).ToLocalTime():g}",
-            danger, targets, ForDisplay(current.Kind, current.Payload, current.Recurrence, command, values), Section: "schedule",
-            Unattended: current.Kind == "command");
+            danger, targets, ForDisplay(current.Kind, current.Payload, current.Recurrence, command, values), Verb: "schedule",
+            IsUserScript: current.Kind == "command");
         return await _ws.Gate.RunAsync(action, _ =>
         {
             // The run time, fingerprint and approver are written together with enabled=1, so the
@@ -278,7 +278,7 @@ public sealed partial class SchedulerService : IAsyncDisposable
     {
         if (audit)
             _ws.Audit.Append(new() { Technician = "scheduler", CustomerId = s.CustomerId, Hosts = s.Name,
-                Action = "schedule.run", Danger = s.Kind == "power" ? DangerLevel.RemoteChange : DangerLevel.Caution,
+                Action = "schedule.run", Danger = s.Kind == "power" ? DangerLevel.Change : DangerLevel.Change,
                 Parameters = $"Kind={s.Kind}; Payload={s.Payload}", Result = outcome + ": " + body });
         _ws.Notifier.Notify(new AppNotification { CustomerId = s.CustomerId, Severity = severity, Title = title, Body = body });
     }

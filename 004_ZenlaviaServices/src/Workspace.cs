@@ -82,7 +82,7 @@ public sealed class Workspace : IAsyncDisposable
     {
         // The last argument is true unless audited is set, so reads are not audited by default.
         var r = await Gate.RunAsync(
-            new ActionRequest(script.Id, script.Title, DangerLevel.None, new[] { Target(host) }, p, "", false, false, !audited),
+            new ActionRequest(script.Id, script.Title, DangerLevel.Read, new[] { Target(host) }, p, "", false, false, !audited),
             c => Remote(host).RunAsync(script, p, c), ct).ConfigureAwait(false);
         // An action that never ran and a command that failed need different wording; checking only one of the two
         // would report "ok" while nothing happened.
@@ -101,7 +101,7 @@ public sealed class Workspace : IAsyncDisposable
     /// each host's protocol (see <see cref="PosixScripts"/>) as it runs, and the first host that fails ends the run.
     /// </remarks>
     public async Task<GateOutcome<RemoteResult>> ChangeAsync(IReadOnlyList<ManagedHost> hosts, RemoteScript script,
-        IReadOnlyDictionary<string, object?> p, string verb, string? title = null, CancellationToken ct = default)
+        Dictionary<string, object?> p, string verb, string? title = null, CancellationToken ct = default)
     {
         var req = new ActionRequest(script.Id, title ?? script.Title, script.Danger,
             hosts.Select(Target).ToList(), p, verb, false, false, false);

@@ -5,14 +5,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace Zenlavia.Recording;
 
-/// <summary>A bookmark in the recording timeline: when, what kind, and a short text.</summary>
-public sealed record Marker(long Ms, string Kind, string Text);
-
-/// <summary>What the encoder produced: an H.264 .mp4 plus the markers, frame count and capture gaps.</summary>
-public sealed record RecordingResult(
-    string OutputPath, TimeSpan Duration,
-    IReadOnlyList<Marker> Markers, int Frames, int Gaps);
-
 /// <summary>
 /// Captures frames from a surface into JPEG stills and encodes them into an .mp4 once capture stops.
 /// </summary>
@@ -30,7 +22,7 @@ public sealed class SessionRecorder : IAsyncDisposable
     private readonly System.Threading.Lock _lock = new();                // frames and markers are touched from the capture loop and callers
     private readonly System.Diagnostics.Stopwatch _clock = new();
 
-    /// Elapsed time of the recording (stopped in <see cref="StopAsync"/>). <see cref="Marker.Ms"/> shares this clock.
+    /// Elapsed time of the recording (stopped in <see cref="StopAsync"/>). <see cref="Marker.OffsetMs"/> shares this clock.
     public TimeSpan Elapsed => _clock.Elapsed;
 
     /// Raised every capture iteration with the elapsed recording time.

@@ -21,8 +21,10 @@ public static class SshTestServer
     public static string PrivateKey => _started.Value.PrivateKey;
     /// <summary>The server's host key as "SHA256:&lt;unpadded base64&gt;", the form the host-key store pins.</summary>
     public static string HostKeyFingerprint => _started.Value.Fingerprint;
+    /// <summary>A folder first on the test user's PATH, where a test puts harmless stand-ins for commands.</summary>
+    public static string BinDir => Path.Combine(_started.Value.Dir, "bin");
 
-    private sealed record Started(int Port, string Password, string PrivateKey, string Fingerprint, Process Daemon);
+    private sealed record Started(string Dir, int Port, string Password, string PrivateKey, string Fingerprint, Process Daemon);
 
     private static Started Start()
     {
@@ -32,6 +34,7 @@ public static class SshTestServer
         File.Copy($"{dir}/user_key.pub", $"{dir}/authorized_keys");
         // sshd reads the authorized keys as the test user, after it has dropped root.
         File.SetUnixFileMode(dir, (UnixFileMode)0b111_101_101);
+        File.SetUnixFileMode(Directory.CreateDirectory($"{dir}/bin").FullName, (UnixFileMode)0b111_101_101);
         File.SetUnixFileMode($"{dir}/authorized_keys", (UnixFileMode)0b110_100_100);
         var fingerprint = Run("ssh-keygen", $"-l -E sha256 -f {dir}/host_key.pub").Split(' ')[1];
 
@@ -58,6 +61,7 @@ public static class SshTestServer
             PermitRootLogin no
             AllowUsers {User}
             Subsystem sftp internal-sftp
+            SetEnv PATH={dir}/bin:/usr/local/bin:/usr/bin:/bin
             """);
         var daemon = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config")
         {
@@ -86,7 +90,7 @@ public static class SshTestServer
                 Thread.Sleep(100);
             }
         }
-        return new Started(port, password, File.ReadAllText($"{dir}/user_key"), fingerprint, daemon);
+        return new Started(dir, port, password, File.ReadAllText($"{dir}/user_key"), fingerprint, daemon);
     }
 
     private static int FreePort()
