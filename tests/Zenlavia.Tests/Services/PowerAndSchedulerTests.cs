@@ -25,8 +25,9 @@ public sealed class PowerAndSchedulerTests
         Assert.True(r.Executed && r.Value!.Ok, r.Message + r.Value?.StdErr);
         Assert.Equal((DangerLevel.Disruptive, "restart"), (t.Asked[^1].Danger, t.Asked[^1].RequiredPhrase));
         Assert.Contains($"-n shutdown -r +0 ZENLAVIA: {tag}", sudo.Calls);
-        await ServicesTestWorkspace.Until(() => t.Power.History().Single().State == "Online");
-        Assert.Contains(t.Notified, n => n.Title == "ssh1 is back online");
+        // The row turns Online just before the notice goes out, so the test waits for the notice.
+        await ServicesTestWorkspace.Until(() => { lock (t.Notified) return t.Notified.Any(n => n.Title == "ssh1 is back online"); });
+        Assert.Equal("Online", t.Power.History().Single().State);
         await Assert.ThrowsAsync<ArgumentException>(() => t.Power.ExecuteAsync([ssh], "hibernate"));
     }
 
