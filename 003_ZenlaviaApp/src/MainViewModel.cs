@@ -49,7 +49,7 @@ public sealed partial class MainViewModel : ObservableObject
             System.ComponentModel.ListSortDirection.Ascending));
 
         License = S.LicenseStatus().Message;
-        IsTestLicenceKey = true;
+        IsTestLicenceKey = LicenseKeys.IsTestKey;
 
         // This runs before MainWindow subscribes to PropertyChanged, so the window has to show the
         // first page itself.
@@ -72,7 +72,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // MB/s uses 1024×1024. For example, jobs at 1,048,576 and 524,288 B/s show "2
             // transfers · 1.5 MB/s".
-            var jobs = S.Files.Engine.Jobs.Where(j => j.State == Core.TransferState.InProgress).ToList();
+            var jobs = S.Files.Engine.Jobs.Where(j => j.State == Core.TransferState.Running).ToList();
             if (jobs.Count == 0) TransferChip = "";
             else
             {

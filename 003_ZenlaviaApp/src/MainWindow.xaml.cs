@@ -101,10 +101,11 @@ public partial class MainWindow
             WindowState = WindowState.Normal;
             ResizeMode = ResizeMode.NoResize;
             WindowStyle = WindowStyle.None;
-            // Covers exactly the monitor the window was on.
-            var screen = Screen.FromRectangle(new System.Drawing.Rectangle((int)_beforeBounds.X, (int)_beforeBounds.Y,
-                Math.Max(1, (int)_beforeBounds.Width), Math.Max(1, (int)_beforeBounds.Height)));
+            // Covers exactly the monitor the window was on. Screen works in physical pixels, so the
+            // saved bounds (DIPs) are scaled first.
             var m = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+            var screen = Screen.FromRectangle(new System.Drawing.Rectangle((int)(_beforeBounds.X * m.DpiScaleX), (int)(_beforeBounds.Y * m.DpiScaleY),
+                Math.Max(1, (int)(_beforeBounds.Width * m.DpiScaleX)), Math.Max(1, (int)(_beforeBounds.Height * m.DpiScaleY))));
             // Screen bounds are physical pixels and WPF uses DIPs. For example, 2560 px at scale
             // 1.5 gives a width of about 1706.7.
             Left = screen.Bounds.Left / m.DpiScaleX;

@@ -58,7 +58,7 @@ public sealed class AppServices : IAsyncDisposable
         Files = new FileService(Ws);
         License = new LicenseManager(
             new LicenseVerifier(
-                "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE0GLEpCCagAm89SM0cwlf1u1Dx/Qe\nCZ8z5OO60DNPfGAjYrcQOSTMa5SC9ri7IjsXBLjtJVoftSIJ37DmRxw3qg==\n-----END PUBLIC KEY-----",
+                LicenseKeys.PublicKeyPem,
                 "ZENLAVIA"),
             () => DateTimeOffset.UtcNow)
         {
@@ -146,7 +146,7 @@ public sealed class AppServices : IAsyncDisposable
         // Monitoring runs unless the setting is exactly "false"; a missing setting means enabled.
         if (Ws.Repo.GetSetting("monitoring.enabled") != "false")
         {
-            Monitoring.Start(intervalSeconds: 60);
+            Monitoring.Start(minInterval: 60);
         }
         Scheduler.Start();
     }

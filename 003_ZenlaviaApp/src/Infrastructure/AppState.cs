@@ -6,10 +6,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace Zenlavia.App.Infrastructure;
 
 /// <summary>The shell's bindable state — one instance, owned by App.</summary>
-public sealed class AppState : ObservableObject
+public sealed partial class AppState : ObservableObject
 {
     public static readonly ManagedHost ThisPc = new()
-        { Id = 0, Name = "This PC", Address = "localhost", Protocol = HostProtocol.Local };
+        { Id = 0, Name = "This PC", Address = "localhost", Protocol = HostProtocol.LocalMachine };
 
     [ObservableProperty] private HostView _selectedHost = null!;
     [ObservableProperty] private string _recordingIndicator = "";

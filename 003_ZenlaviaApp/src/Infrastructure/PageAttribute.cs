@@ -2,7 +2,7 @@ namespace Zenlavia.App.Infrastructure;
 
 /// <summary>Marks a view-model as a nav page.</summary>
 [AttributeUsage(AttributeTargets.Class)]
-public sealed class PageAttribute(string title, string glyph, int order, string group = "") : Attribute
+public sealed class PageAttribute(string title, string glyph, int order = 0, string group = "") : Attribute
 {
     public string Title { get; } = title;
     public string Glyph { get; } = glyph;

@@ -8,7 +8,7 @@ namespace Zenlavia.App.Infrastructure;
 /// Base for every page's view-model: busy/status state plus the one wrapper that turns a
 /// service call's outcome into a consistent status-bar message.
 /// </summary>
-public abstract class PageViewModel : ObservableObject
+public abstract partial class PageViewModel : ObservableObject
 {
     [ObservableProperty] private bool _busy;
     [ObservableProperty] private string _status = "";
@@ -66,12 +66,12 @@ public abstract class PageViewModel : ObservableObject
     /// </summary>
     protected bool Report<T>(GateOutcome<T> o, string? success = null)
     {
-        // Only Failed and NeedsReauth count as errors; other non-Ok outcomes show their message
+        // Only Failed counts as an error; other non-Executed outcomes show their message
         // without error styling.
-        StatusIsError = o.Status is GateStatus.Failed or GateStatus.NeedsReauth;
+        StatusIsError = o.Status is GateStatus.Failed;
         Status = o.Status switch
         {
-            GateStatus.Ok => success ?? "Done.",
+            GateStatus.Executed => success ?? "Done.",
             GateStatus.Cancelled => "Cancelled.",
             _ => o.Message,
         };
@@ -86,3 +86,7 @@ public abstract class PageViewModel : ObservableObject
         return o.Executed;
     }
 }
+
+/// <summary>A page that keeps one view for its lifetime (its live sessions must not be torn down),
+/// so the shell hosts it outside PageHost instead of re-templating it.</summary>
+public interface IPersistentPage { }

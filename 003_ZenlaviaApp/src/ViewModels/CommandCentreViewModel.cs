@@ -64,7 +64,7 @@ public sealed partial class CommandCentreViewModel : PageViewModel
     [ObservableProperty]
     private SavedCommand? _selectedCommand;
 
-    public DangerLevel[] DangerChoices { get; } = { DangerLevel.Caution, DangerLevel.Dangerous };
+    public DangerLevel[] DangerChoices { get; } = { DangerLevel.Change, DangerLevel.Disruptive };
 
     [ObservableProperty]
     private bool _isEditing;
@@ -81,7 +81,7 @@ public sealed partial class CommandCentreViewModel : PageViewModel
     private string _editDescription = "";
 
     [ObservableProperty]
-    private DangerLevel _editDanger = DangerLevel.Caution;
+    private DangerLevel _editDanger = DangerLevel.Change;
 
     [ObservableProperty]
     private string _editScriptPs = "";
@@ -114,9 +114,9 @@ public sealed partial class CommandCentreViewModel : PageViewModel
         EditName = c.Name;
         EditCollection = c.Collection;
         EditDescription = c.Description;
-        // The editor only offers Caution and Dangerous, so any lower level is raised to Caution
-        // for display; saving then stores it as Caution.
-        EditDanger = c.Danger >= DangerLevel.Caution ? c.Danger : DangerLevel.Caution;
+        // The editor only offers Change and Disruptive, so any lower level is raised to Change
+        // for display; saving then stores it as Change.
+        EditDanger = c.Danger >= DangerLevel.Change ? c.Danger : DangerLevel.Change;
         EditScriptPs = c.ScriptPs;
         EditScriptSh = c.ScriptSh;
     }
@@ -171,7 +171,7 @@ public sealed partial class CommandCentreViewModel : PageViewModel
         EditName = "";
         EditCollection = "General";
         EditDescription = "";
-        EditDanger = DangerLevel.Caution;
+        EditDanger = DangerLevel.Change;
         // A new command starts with an empty PowerShell param block rather than a blank script.
         EditScriptPs = "param()\r\n";
         EditScriptSh = "";
@@ -535,7 +535,7 @@ public sealed partial class CommandCentreViewModel : PageViewModel
         await ReloadHistoryAsync();
         Status = msg;
         StatusIsError = err;
-    }, busy: "Running command...");
+    }, busyText: "Running command...");
 
     // ---------------- Output & history ----------------
 
@@ -561,25 +561,4 @@ public sealed partial class CommandCentreViewModel : PageViewModel
         if (keep is { } id)
             SelectedRun = History.FirstOrDefault(r => r.Id == id);
     }
-}
-
-/// <summary>One target host with its selection state.</summary>
-public sealed partial class TargetItem : ObservableObject
-{
-    public TargetItem(HostView view)
-    {
-        View = view;
-        Host = view.Host;
-        Computer = view.Computer;
-    }
-
-    public HostView View { get; }
-    public ManagedHost Host { get; }
-    public Computer Computer { get; }
-
-    public string Name => Host.ToString();
-    public string Asset => Computer.AssetNumber ?? "";
-
-    [ObservableProperty]
-    private bool _isSelected;
 }

@@ -29,7 +29,7 @@ public sealed partial class ConnectionsViewModel : PageViewModel
     public ObservableCollection<CredentialRecord> Credentials { get; } = new();
     public ObservableCollection<SessionRecord> History { get; } = new();
 
-    public HostProtocol[] Protocols { get; } = [HostProtocol.WindowsRemoteManagement, HostProtocol.Ssh];
+    public HostProtocol[] Protocols { get; } = [HostProtocol.Windows, HostProtocol.Ssh];
     public int[] ColorDepths { get; } = [15, 16, 24, 32];
     public string[] AudioModes { get; } = ["Play on this computer", "Play on remote computer", "Do not play"];
 
@@ -222,7 +222,7 @@ public sealed partial class ConnectionsViewModel : PageViewModel
     [RelayCommand]
     private Task ImportRdpAsync() => RunAsync(async () =>
     {
-        string[] files = Dialogs.OpenFiles("Remote Desktop files (*.rdp)|*.rdp", multiple: true);
+        string[] files = Dialogs.OpenFiles("Remote Desktop files (*.rdp)|*.rdp", multi: true);
         if (files.Length == 0)
             return;
         ImportResult result = await Task.Run(() => S.Library.ImportRdpFiles(files, CustomerFilter?.Id));
@@ -354,7 +354,7 @@ public sealed partial class ConnectionsViewModel : PageViewModel
         // The delete goes through the gate as an operational change, so it can be refused before
         // the vault row is removed. The credential list reloads only after a successful delete.
         var r = await S.Ws.Gate.RunAsync(
-            new ActionRequest("vault.delete", "Delete credential " + credential.Name, DangerLevel.OperationalChange,
+            new ActionRequest("vault.delete", "Delete credential " + credential.Name, DangerLevel.Change,
                 [new ActionTarget(null, credential.Name, credential.CustomerId)]),
             _ =>
             {

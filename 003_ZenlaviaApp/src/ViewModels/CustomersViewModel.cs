@@ -98,7 +98,7 @@ public sealed partial class CustomersViewModel : PageViewModel
         EditCode = value.Code;
         EditNotes = value.Notes;
         EditLock = value.ProductionLock;
-        EditPolicy = value.RecordingPolicy;
+        EditPolicy = value.RecordingPolicy ?? RecordingPolicy.Optional;
         EditNotice = value.RecordingNotice;
         EditRetention = value.RetentionDays;
         _ = RunAsync(() => LoadSelectedAsync(value));
@@ -192,7 +192,7 @@ public sealed partial class CustomersViewModel : PageViewModel
     {
         var data = await Task.Run(() =>
         {
-            var hosts = S.Library.Search(null, c.Id, includeQuarantined: false);
+            var hosts = S.Library.Search(null, c.Id);
             return new Snapshot(
                 S.Customers.Overview(c),
                 S.Customers.Sites(c.Id), S.Customers.Groups(c.Id), hosts,
@@ -211,7 +211,7 @@ public sealed partial class CustomersViewModel : PageViewModel
         Fill(Sites, data.Sites);
         // Index 0 is a placeholder with Id 0 meaning "no site"; the group commands turn any choice
         // with Id not above 0 into a null SiteId.
-        Fill(SiteChoices, new[] { new Site { Id = 0, Name = "(no site)" }, .. data.Sites });
+        Fill(SiteChoices, [new Site { Id = 0, Name = "(no site)" }, .. data.Sites]);
         var siteNames = data.Sites.ToDictionary(s => s.Id, s => s.Name);
         // The selected group id is captured before Groups is refilled, because refilling replaces
         // the row objects and the old selection would no longer match any row.
@@ -573,10 +573,10 @@ public sealed partial class CustomersViewModel : PageViewModel
         // A null result means the dialog was cancelled and ends quietly, while a short passphrase
         // is reported as an error. The second prompt guards against a typo that would leave the
         // export unreadable.
-        var pass = Dialogs.Prompt("Export passphrase", "Passphrase (at least 10 characters)", "", secret: true);
+        var pass = Dialogs.Prompt("Export passphrase", "Passphrase (at least 10 characters)", "", password: true);
         if (pass is null) return;
         if (pass.Length < 10) throw new ArgumentException("Use a passphrase of at least 10 characters.");
-        var confirm = Dialogs.Prompt("Export passphrase", "Repeat the passphrase", "", secret: true);
+        var confirm = Dialogs.Prompt("Export passphrase", "Repeat the passphrase", "", password: true);
         if (confirm is null) return;
         if (pass != confirm) throw new ArgumentException("The passphrases do not match.");
         Report(await S.Customers.ExportAsync(c, path, pass, ExportIncludeCredentials),
@@ -588,7 +588,7 @@ public sealed partial class CustomersViewModel : PageViewModel
     {
         var path = Dialogs.OpenFiles("ZENLAVIA customer export (*.ardcx)|*.ardcx").FirstOrDefault();
         if (path is null) return;
-        var pass = Dialogs.Prompt("Import customer", "Passphrase of the export file", "", secret: true);
+        var pass = Dialogs.Prompt("Import customer", "Passphrase of the export file", "", password: true);
         // Here a cancelled or empty passphrase both end quietly; no length rule is applied on
         // import.
         if (string.IsNullOrEmpty(pass)) return;

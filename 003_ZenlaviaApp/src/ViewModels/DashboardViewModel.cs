@@ -125,7 +125,7 @@ public sealed partial class DashboardViewModel : PageViewModel
             Name = target.Host,
             Address = target.Host,
             RdpPort = target.Port ?? 3389,
-            Protocol = HostProtocol.Rdp,
+            Protocol = HostProtocol.Windows,
         };
         // A typed user name applies only to a new host, so settings of a library host stay
         // untouched.

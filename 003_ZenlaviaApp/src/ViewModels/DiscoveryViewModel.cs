@@ -78,8 +78,8 @@ public sealed partial class DiscoveryViewModel : PageViewModel
         var selectedRelay = SelectedRelay?.Host?.Id;
         Relays.Clear();
         Relays.Add(new RelayChoice(null, "No relay (broadcast from this PC)"));
-        // Only hosts with a nonzero id and the Rustdesk protocol are offered as relays.
-        foreach (var h in S.State.Hosts.Where(h => h.Host.Id != 0 && h.Host.Protocol == HostProtocol.Rustdesk))
+        // Only saved Windows hosts are offered as relays: the relay script is PowerShell-only.
+        foreach (var h in S.State.Hosts.Where(h => h.Host.Id != 0 && h.Host.Protocol == HostProtocol.Windows))
             Relays.Add(new RelayChoice(h.Host, $"Relay via {h.Host}"));
 
         // A null id matches only the "No relay" entry; a relay whose host is gone falls back to

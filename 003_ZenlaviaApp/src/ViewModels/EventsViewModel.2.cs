@@ -62,7 +62,7 @@ public sealed partial class EventsViewModel : PageViewModel
     [ObservableProperty]
     bool _multiHost;
 
-    /// <summary>Hosts available for the multi-host view (esxi hosts are not Windows, so excluded).</summary>
+    /// <summary>Hosts available for the multi-host view (SSH hosts are not Windows, so excluded).</summary>
     public ObservableCollection<HostChoice> HostChoices { get; } = [];
 
     /// <summary>Per-host query outcome for the last multi-host query.</summary>
@@ -145,9 +145,9 @@ public sealed partial class EventsViewModel : PageViewModel
         var selected = HostChoices.Where(h => h.IsSelected).Select(h => h.Host.Id).ToHashSet();
         HostChoices.Clear();
 
-        // Hosts reached through the ESXi protocol are left out because they have no Windows event
+        // SSH hosts are left out because they have no Windows event
         // logs.
-        foreach (var hostView in S.State.Hosts.Where(h => h.Host.Protocol != HostProtocol.EsxiVim25))
+        foreach (var hostView in S.State.Hosts.Where(h => h.Host.Protocol != HostProtocol.Ssh))
         {
             HostChoices.Add(new HostChoice(hostView)
             {
@@ -371,7 +371,7 @@ public sealed partial class EventsViewModel : PageViewModel
     [RelayCommand]
     Task DashboardAsync() => RunAsync(async () =>
     {
-        var hosts = S.State.Hosts.Select(h => h.Host).Where(h => h.Protocol != HostProtocol.EsxiVim25).ToList();
+        var hosts = S.State.Hosts.Select(h => h.Host).Where(h => h.Protocol != HostProtocol.Ssh).ToList();
         var counts = await S.Events.DashboardAsync(hosts, 24);
 
         DashboardRows.Clear();

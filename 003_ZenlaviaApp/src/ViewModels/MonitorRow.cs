@@ -24,7 +24,7 @@ public sealed partial class MonitorRow : ObservableObject
 
     public string KindText => Def.Kind.ToString();
 
-    public string ThresholdText => Def.Kind == MonitorKind.DiskFreePercent
+    public string ThresholdText => Def.Kind == MonitorKind.DiskFree
         ? $"{Def.Threshold:0.#}% free"
         : "";
 

@@ -85,7 +85,7 @@ public sealed partial class MonitoringViewModel : PageViewModel
     public string KindHint => EditKind switch
     {
         MonitorKind.Ping => "No target needed: the host's address is pinged.",
-        MonitorKind.Tcp => "TCP port number, for example 3389 or 443.",
+        MonitorKind.Port => "TCP port number, for example 3389 or 443.",
         MonitorKind.Service => "Windows service name (not display name), for example Spooler.",
         _ => "Drive letter, for example C. Down when free space drops below the threshold.",
     };
@@ -294,7 +294,7 @@ public sealed partial class MonitoringViewModel : PageViewModel
                 // Ping uses the host's address, so any text typed in the target box is discarded.
                 target = "";
                 break;
-            case MonitorKind.Tcp:
+            case MonitorKind.Port:
                 if (!int.TryParse(target, NumberStyles.Integer, CultureInfo.InvariantCulture, out var port) || port is < 1 or > 65535)
                 {
                     throw new ArgumentException("The port must be a number from 1 to 65535.");

@@ -11,11 +11,13 @@ using Dapper;
 
 namespace Zenlavia.App.ViewModels
 {
-    public sealed record HostKeyRow(string Host, int Port, string Fingerprint);
+    public sealed record HostKeyRow(string Host, long Port, string Fingerprint);
 
     [Page("Settings", "\uE713", 120)]
-    public sealed class SettingsViewModel : PageViewModel
+    public sealed partial class SettingsViewModel : PageViewModel
     {
+        /// <summary><c>App.</c> here means the composition root, not the WPF App class.</summary>
+        private static AppServices App => S;
         public ObservableCollection<HostKeyRow> HostKeys { get; } = new();
         [ObservableProperty] private string _technicianName = "";
         public string[] Themes { get; } = { "system", "light", "dark" };
@@ -28,7 +30,7 @@ namespace Zenlavia.App.ViewModels
 
         public string DataFolder => App.Ws.Paths.Root;
         public string Version => typeof(SettingsViewModel).Assembly.GetName().Version?.ToString() ?? "";
-        public bool IsTestKey => true;
+        public bool IsTestKey => LicenseKeys.IsTestKey;
 
         public override Task OnActivatedAsync()
         {
@@ -97,7 +99,7 @@ namespace Zenlavia.App.ViewModels
             // An empty array means the dialog was cancelled. Only the first chosen file is read.
             if (p.Length == 0) return;
             var text = File.ReadAllText(p[0]);
-            var status = App.License.Evaluate(text);
+            var status = App.License.Evaluate(text, null); // no trial start: an invalid file must not pass as the trial
             if (!status.Valid)
             {
                 Status = "Licence not accepted: " + status.Message;

@@ -115,7 +115,7 @@ public sealed partial class RecordingsViewModel : PageViewModel
         if (Selected is not { } r) return;
         var outcome = await S.Ws.Gate.RunAsync(new ActionRequest(
             "rec.delete", $"Delete recording of {r.HostName} from {Time.FromMs(r.StartMs).ToLocalTime():g}",
-            DangerLevel.Admin,
+            DangerLevel.Disruptive,
             new[] { new ActionTarget(r.HostId, r.HostName, r.CustomerId) }),
             _ =>
             {

@@ -66,7 +66,7 @@ public sealed partial class JobRow : ObservableObject
     /// </summary>
     public double Progress => Job.Size > 0
         ? Math.Min(100, Job.Transferred * 100.0 / Job.Size)
-        : (Job.State == TransferState.Done ? 100 : 0);
+        : (Job.State == TransferState.Completed ? 100 : 0);
     public string ProgressText => $"{Progress:0}%";
     public string SpeedText => Job.State == TransferState.Running ? BytesConverter.Format(Job.SpeedBytesPerSecond) + "/s" : "";
     public string EtaText => Job.State == TransferState.Running && Job.Eta is { } eta ? DurationConverter.Format(eta) : "";

@@ -9,7 +9,7 @@ using Zenlavia.Remote;
 using Zenlavia.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Page = Zenlavia.App.Infrastructure.PageAttribute;
+using Application = System.Windows.Application;
 
 namespace Zenlavia.App.ViewModels;
 
@@ -46,8 +46,8 @@ public sealed partial class SessionsViewModel : PageViewModel, IPersistentPage
     private void ConnectCurrent()
     {
         var host = S.State.CurrentHost;
-        // A Remote protocol value here means no concrete host has been picked in the top bar.
-        if (host.Protocol == HostProtocol.Remote)
+        // A LocalMachine host here is This PC: no concrete host has been picked in the top bar.
+        if (host.Protocol == HostProtocol.LocalMachine)
         {
             Status = "Pick a remote host in the top bar first.";
             StatusIsError = true;
@@ -68,8 +68,8 @@ public sealed partial class SessionsViewModel : PageViewModel, IPersistentPage
         }
 
         var customer = host.CustomerId is { } cid ? S.Ws.Repo.Get<Customer>(cid) : null;
-        var autoRecord = customer?.RecordingPolicy == RecordingPolicy.Always;
-        // Under an Always policy, consent comes first and no session object or tab is created if
+        var autoRecord = customer?.RecordingPolicy == RecordingPolicy.Required;
+        // Under a Required policy, consent comes first and no session object or tab is created if
         // it is refused. The later automatic start then passes consent: true on the strength of
         // this answer.
         if (autoRecord && !AskConsent(customer!))
@@ -261,7 +261,7 @@ public sealed partial class SessionsViewModel : PageViewModel, IPersistentPage
     private Task StartRecordingForAsync(RdpSession s, bool consent) => RunAsync(async () =>
     {
         var active = await S.Recordings.StartAsync(s.Host, s.Record, s.CreateFrameSource(),
-            consent, idleMinutes: 5);
+            consent);
         s.Recording = active;
         active.Mark("connect", "Recording attached to session");
         // Tick is marshalled to the dispatcher because UpdateIndicator reads Sessions and sets
@@ -307,7 +307,7 @@ public sealed partial class SessionsViewModel : PageViewModel, IPersistentPage
         // host has a customer.
         s.Recording?.Mark("note", text);
         if (s.Host.CustomerId is { } cid)
-            S.Customers.AddNote(cid, $"Session note: {s.Host}", text, sessionId: s.Host.Id == 0 ? null : s.Host.Id);
+            S.Customers.AddNote(cid, $"Session note: {s.Host}", text, hostId: s.Host.Id == 0 ? null : s.Host.Id);
         Status = s.Recording is null ? "Note saved to the customer's notes." : "Note saved to the recording timeline and the customer's notes.";
     }
 

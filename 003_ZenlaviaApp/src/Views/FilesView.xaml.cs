@@ -76,7 +76,7 @@ public partial class FilesView : UserControl
         {
             // A drop back onto the source pane is ignored. The async calls run without being
             // awaited.
-            if (!ReferenceEquals(src, target)) vm.CopyBetweenAsync(src, target);
+            if (!ReferenceEquals(src, target)) vm.CopyBetweenAsync(src, target, move: false);
         }
         else if (e.Data.GetData(DataFormats.FileDrop) is string[] paths)
             vm.UploadAsync(target, paths);

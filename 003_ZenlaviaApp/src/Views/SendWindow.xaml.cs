@@ -652,7 +652,7 @@ public partial class SendWindow : Window
             ClearStage(send);
             string transferId = Guid.NewGuid().ToString("N")[..12];
             var manifest = await DropStaging.StageAsync(transferId, _sources, send.OutDir,
-                Target.Text.Trim(), Overwrite.IsChecked == true, _cts.Token, reuseUnchanged: true, progress);
+                Target.Text.Trim(), Overwrite.IsChecked == true, _cts.Token, progress: progress);
             string script = ReceiveScript.Generate(manifest, send.Letter);
             // The script is written as ASCII, the same bytes that are hashed below, so the
             // fingerprint matches the file on the drive.

@@ -98,14 +98,14 @@ namespace Zenlavia.App.Views
 
         private Brush StatusBrush(NodeStatus s) => s switch
         {
-            NodeStatus.Reachable => Res("Success", Brushes.SeaGreen),
+            NodeStatus.Online => Res("Success", Brushes.SeaGreen),
             NodeStatus.Unknown => Res("Muted", Brushes.Gray),
             _ => Res("Warning", Brushes.DarkOrange),
         };
 
         private static double NodeSize(TopologyNodeKind k) => k switch
         {
-            TopologyNodeKind.Segment => 30,
+            TopologyNodeKind.Gateway => 30,
             TopologyNodeKind.Subnet => 22,
             _ => 12, // host
         };
@@ -140,23 +140,23 @@ namespace Zenlavia.App.Views
                 var half = s / 2;
                 var rect = new Rect(at.X - half, at.Y - half, s, s);
                 var fill = StatusBrush(node.Status);
-                // Segments and subnets get an accent ring; hosts get only a fill.
-                var ring = node.Kind == TopologyNodeKind.Host ? null : new Pen(accent, 2);
+                // Gateways and subnets get an accent ring; devices get only a fill.
+                var ring = node.Kind == TopologyNodeKind.Device ? null : new Pen(accent, 2);
                 dc.DrawRoundedRectangle(fill, ring, rect, s / 3, s / 3);
 
-                if (node.Kind == TopologyNodeKind.Host && selected is { } sel && node.DeviceId == sel)
+                if (node.Kind == TopologyNodeKind.Device && selected is { } sel && node.DeviceId == sel)
                     dc.DrawRoundedRectangle(null, new Pen(accent, 2.5 / Math.Min(z, 1)), Rect.Inflate(rect, 4, 4), 7, 7);
 
                 // Below zoom 1, host labels are skipped except for the selected host.
-                if (node.Kind == TopologyNodeKind.Host && !showHostLabels &&
+                if (node.Kind == TopologyNodeKind.Device && !showHostLabels &&
                     (selected is not { } s2 || node.DeviceId != s2))
                     continue;
 
                 var ft = new FormattedText(node.Label,
                     System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-                    typeface, node.Kind == TopologyNodeKind.Host ? 10.5 : 12, textBrush, dpi)
+                    typeface, node.Kind == TopologyNodeKind.Device ? 10.5 : 12, textBrush, dpi)
                 { MaxTextWidth = 120, MaxLineCount = 1, Trimming = TextTrimming.CharacterEllipsis, TextAlignment = TextAlignment.Center };
-                if (node.Kind != TopologyNodeKind.Host) ft.SetFontWeight(FontWeights.SemiBold);
+                if (node.Kind != TopologyNodeKind.Device) ft.SetFontWeight(FontWeights.SemiBold);
                 // Together with MaxTextWidth 120, this offset of 60 centres the label under the
                 // node.
                 dc.DrawText(ft, new Point(at.X - 60, at.Y + half + 2));
