@@ -44,4 +44,24 @@ public sealed class CoreRulesTests
         Assert.Equal(["srv", "srv-2", "backup-srv"], names);
         Assert.Equal(4, QuickConnect.Match(hosts, " ", h => h.Item1, h => h.Item2).Count());
     }
+
+    [Fact]
+    public void Rdp_window_size_follows_the_tab_and_dpi_in_even_pixels()
+    {
+        Assert.Equal((1500, 1050), DisplaySizing.Target(1001, 700, 1.5));
+        Assert.Equal((DisplaySizing.MinWidth, DisplaySizing.MinHeight), DisplaySizing.Target(double.NaN, 700, 1));
+        Assert.Equal((DisplaySizing.Max, DisplaySizing.MinHeight), DisplaySizing.Target(10_000, 10, 1));
+        Assert.False(DisplaySizing.ShouldResize((1500, 1050), (1506, 1050)));
+        Assert.True(DisplaySizing.ShouldResize((1500, 1050), (1500, 1058)));
+    }
+
+    [Fact]
+    public void Only_one_instance_holds_a_data_folder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "zl-inst-" + Guid.NewGuid().ToString("N"));
+        using var first = new SingleInstance(dir);
+        using var second = new SingleInstance(dir + Path.DirectorySeparatorChar);
+        using var other = new SingleInstance(dir + "-other");
+        Assert.Equal((true, false, true), (first.IsFirst, second.IsFirst, other.IsFirst));
+    }
 }

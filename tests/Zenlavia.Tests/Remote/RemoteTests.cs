@@ -172,6 +172,20 @@ public sealed class RemoteTests
     }
 
     [Fact]
+    public async Task Wake_relay_script_sends_the_magic_packet_from_the_relay_host()
+    {
+        using var listener = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        int port = ((System.Net.IPEndPoint)listener.Client.LocalEndPoint!).Port;
+        await using var host = PowerShellHost.Local();
+        var r = await host.RunAsync(Scripts.WakeRelay,
+            new Dictionary<string, object?> { ["Mac"] = "0123456789AB", ["Broadcast"] = "127.0.0.1", ["Port"] = port });
+        Assert.True(r.Ok, r.StdErr);
+        var packet = (await listener.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
+        byte[] mac = [0x01, 0x23, 0x45, 0x67, 0x89, 0xAB];
+        Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }.Concat(Enumerable.Repeat(mac, 16).SelectMany(m => m)), packet);
+    }
+
+    [Fact]
     public void Script_parameters_are_read_from_the_param_block()
     {
         var ps = ScriptParameters.Parse(

@@ -64,6 +64,25 @@ public sealed class FileAndRecordingTests
     }
 
     [Fact]
+    public async Task Restore_finishes_a_transfer_the_last_session_left_running()
+    {
+        await using var t = new ServicesTestWorkspace();
+        var src = Path.Combine(t.Dir, "big.bin");
+        File.WriteAllText(src, "payload");
+        var dst = Path.Combine(t.Dir, "copy.bin");
+        var id = t.Ws.Repo.Insert(new TransferRecord
+        {
+            SourceUri = FileService.LocalKey + "|" + src, DestUri = FileService.LocalKey + "|" + dst, Size = 7, State = TransferState.Running
+        });
+
+        await t.Files.RestoreAsync();
+
+        Assert.Equal(TransferState.Completed, (await t.Files.Engine.WaitForCompletionAsync(id)).State);
+        Assert.Equal("payload", File.ReadAllText(dst));
+        Assert.Equal(TransferState.Completed, t.Ws.Repo.Get<TransferRecord>(id)!.State);
+    }
+
+    [Fact]
     public async Task Recording_library_markers_retention_and_activity_report()
     {
         await using var t = new ServicesTestWorkspace();
