@@ -96,20 +96,23 @@ public sealed partial class ConnectionsViewModel : PageViewModel
 
     private void Edit(ManagedHost host)
     {
-        Editor = new HostEditor(host);
+        var editor = new HostEditor(host);
         // Changing the customer in the editor reloads the site and group lists, because sites and
         // groups belong to one customer. Each Edit makes a new editor, so the handler goes with
         // the editor it was attached to.
-        Editor.PropertyChanged += (_, e) =>
+        editor.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(HostEditor.CustomerId))
-                LoadSitesAndGroups();
+                LoadSitesAndGroups(editor.CustomerId);
         };
-        LoadSitesAndGroups();
+        // The lists are filled before the editor is shown: clearing a list under a bound combo box
+        // writes null back into its SiteId/GroupId, which a later save would store.
+        LoadSitesAndGroups(editor.CustomerId);
+        Editor = editor;
         TestResult = "";
     }
 
-    private void LoadSitesAndGroups()
+    private void LoadSitesAndGroups(long? forCustomer)
     {
         SiteChoices.Clear();
         GroupChoices.Clear();
@@ -117,7 +120,7 @@ public sealed partial class ConnectionsViewModel : PageViewModel
         GroupChoices.Add(new Choice(null, "(none)"));
         // With no customer there are no sites or groups to offer, so only the "(none)" entries
         // stay.
-        if (Editor?.CustomerId is not { } customerId)
+        if (forCustomer is not { } customerId)
             return;
         foreach (Site site in S.Customers.Sites(customerId))
             SiteChoices.Add(new Choice(site.Id, site.Name));
