@@ -579,7 +579,12 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
         var job = entry.Job;
         var source = entry.Source;
         var destination = entry.Destination;
-        job.SetTransferred(offset);
+        // A chunked copy starts from its chunk map (CopyChunkedAsync); a zero here would show a
+        // resumed job at 0 bytes until the map is read.
+        if (!chunked)
+        {
+            job.SetTransferred(offset);
+        }
 
         var dst = destination.Provider;
         var src = source;
