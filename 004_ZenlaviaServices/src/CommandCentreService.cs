@@ -59,8 +59,8 @@ public sealed class CommandCentreService
         // Fail at save time, not deep inside a pwsh invocation at run time.
         ScriptParameters.Parse(c.ScriptPs, out var error);
         if (error is not null) throw new ArgumentException("PowerShell syntax error: " + error);
-        // Raising the level here means a stored user command never sits below CAUTION.
-        if (c.Danger < DangerLevel.Change) c.Danger = DangerLevel.Change;  // every command logs at least CAUTION
+        // Raising the level here means a stored user command never sits below Change.
+        if (c.Danger < DangerLevel.Change) c.Danger = DangerLevel.Change;  // every command logs at least Change
         return hc.Repo.Save(c);
     }
 
@@ -95,7 +95,7 @@ public sealed class CommandCentreService
         var request = new ActionRequest(
             preset ? "cmd.builtin" : "cmd.user",
             hosts.Count == 1 ? $"Run \"{command.Name}\" on {hosts[0]}" : $"Run \"{command.Name}\" on {hosts.Count} hosts",
-            // The preset's own registered level; a user command is at least CAUTION.
+            // The preset's own registered level; a user command is at least Change.
             preset ? command.Danger : command.Danger < DangerLevel.Change ? DangerLevel.Change : command.Danger,
             hosts.Select(Workspace.Target).ToList(), parameters, "run",
             IsUserScript: !preset,    // presets ask for nothing; user commands can

@@ -135,7 +135,7 @@ public sealed class FileService : IAsyncDisposable
         var overwrites = await dst.Provider.StatAsync(dstPath).ConfigureAwait(false) is not null;
         var request = new ActionRequest("file.copy",
             overwrites ? $"Overwrite {dstPath} on {dstHost} with {srcPath} from {srcHost}" : $"Copy {srcPath} from {srcHost} to {dstPath} on {dstHost}",
-            overwrites ? DangerLevel.Change : DangerLevel.Change, [Workspace.Target(dstHost)],
+            DangerLevel.Change, [Workspace.Target(dstHost)],
             new Dictionary<string, object>
             {
                 ["Source"] = $"{srcHost}:{srcPath}",

@@ -191,7 +191,7 @@ public sealed partial class SchedulerService : IAsyncDisposable
             command = CommandFor(current);
             RequireMandatory(command, values);
         }
-        // Switching a command on is never below Caution, even for a harmless command, because it
+        // Switching a command on is never below Change, even for a harmless command, because it
         // then runs unattended.
         var danger = current.Kind == "power" ? DangerLevel.Change
                    : command!.Danger < DangerLevel.Change ? DangerLevel.Change : command.Danger;
@@ -278,7 +278,7 @@ public sealed partial class SchedulerService : IAsyncDisposable
     {
         if (audit)
             _ws.Audit.Append(new() { Technician = "scheduler", CustomerId = s.CustomerId, Hosts = s.Name,
-                Action = "schedule.run", Danger = s.Kind == "power" ? DangerLevel.Change : DangerLevel.Change,
+                Action = "schedule.run", Danger = DangerLevel.Change,
                 Parameters = $"Kind={s.Kind}; Payload={s.Payload}", Result = outcome + ": " + body });
         _ws.Notifier.Notify(new AppNotification { CustomerId = s.CustomerId, Severity = severity, Title = title, Body = body });
     }
