@@ -22,15 +22,19 @@ public static class Redactor
 
     public static void Unregister(string secret)
     {
-        if (!Secrets.TryGetValue(secret, out var count)) return;
-        // Removes the entry when the last holder unregisters; any higher count is decremented
-        // instead.
-        if (count <= 1)
+        // Each change is made only if the count is still the one read, and retried otherwise, so a
+        // concurrent Register or Unregister of the same secret is not lost.
+        while (Secrets.TryGetValue(secret, out var count))
         {
-            Secrets.TryRemove(secret, out _);
-            return;
+            // Removes the entry when the last holder unregisters; any higher count is decremented
+            // instead.
+            if (count <= 1)
+            {
+                if (Secrets.TryRemove(KeyValuePair.Create(secret, count))) return;
+                continue;
+            }
+            if (Secrets.TryUpdate(secret, count - 1, count)) return;
         }
-        Secrets[secret] = count - 1;
     }
 
     public static bool IsSensitiveKey(string key) =>
@@ -39,9 +43,9 @@ public static class Redactor
     public static string Redact(string text)
     {
         if (string.IsNullOrEmpty(text)) return text ?? "";
-        // Exact secrets are replaced first; the key=value pattern then masks values that were
-        // never registered.
-        foreach (var secret in Secrets.Keys)
+        // Exact secrets are replaced first, longest first so a secret that contains another is
+        // masked whole; the key=value pattern then masks values that were never registered.
+        foreach (var secret in Secrets.Keys.OrderByDescending(s => s.Length))
         {
             text = text.Replace(secret, Mask, StringComparison.Ordinal);
         }

@@ -18,6 +18,24 @@ public sealed class CoreRulesTests
         Assert.Throws<ObjectDisposedException>(() => second.Secret.Length);
     }
 
+    [Fact]
+    public void Concurrent_holders_of_one_secret_keep_its_count()
+    {
+        using var held = new SecretHandle("bob", null, "Race-s3cret-77".ToCharArray(), CredentialKind.Password);
+        for (var i = 0; i < 1000000; i++) Redactor.Register("Race-s3cret-77");
+        var start = new Barrier(4);
+        var threads = Enumerable.Range(0, 4).Select(_ => new Thread(() =>
+        {
+            start.SignalAndWait();
+            for (var i = 0; i < 250000; i++) Redactor.Unregister("Race-s3cret-77");
+        })).ToList();
+        threads.ForEach(t => t.Start());
+        threads.ForEach(t => t.Join());
+        Assert.Equal("x *** y", Redactor.Redact("x Race-s3cret-77 y"));
+        held.Dispose();
+        Assert.Equal("x Race-s3cret-77 y", Redactor.Redact("x Race-s3cret-77 y"));
+    }
+
     [Theory]
     [InlineData("10.0.0.5:3390", "10.0.0.5", 3390, null)]
     [InlineData("admin@srv-01", "srv-01", null, "admin")]
