@@ -19,6 +19,8 @@ public sealed partial class CommandCentreViewModel : PageViewModel
     private bool _active;
     private bool _running;
     private bool _editingNew;
+    /// <summary>The id of the saved command under Edit, so a library reload that selects it again keeps the unsaved edits.</summary>
+    private long _editedId;
 
     public CommandCentreViewModel()
     {
@@ -99,7 +101,8 @@ public sealed partial class CommandCentreViewModel : PageViewModel
     partial void OnSelectedCommandChanged(SavedCommand? value)
     {
         OnPropertyChanged(nameof(IsBuiltInSelected));
-        if (value is null) return;
+        // A search reload selects the command under edit again as a fresh copy; its editor stays.
+        if (value is null || (IsEditing && !_editingNew && value.Id == _editedId)) return;
         _editingNew = false;
         IsEditing = false;
         LoadEditor(value);
@@ -207,6 +210,7 @@ public sealed partial class CommandCentreViewModel : PageViewModel
             return;
         }
         StatusIsError = false; Status = "";
+        _editedId = c.Id;
         IsEditing = true;
     }
 

@@ -254,7 +254,7 @@ public sealed partial class FilesViewModel : PageViewModel
                 queued++;
                 // Only files get a delete offer after the copy. For folders the user is told to
                 // delete the originals by hand.
-                if (move && !it.IsDirectory) _ = OfferDeleteAfterAsync(job, sh, it, src);
+                if (move && !it.IsDirectory) _ = OfferDeleteAfterAsync(job, sh, sShare, it, src);
             }
             catch (InvalidOperationException ex) when (it.IsDirectory && ex.Message.Contains("empty", StringComparison.OrdinalIgnoreCase))
             {
@@ -269,8 +269,11 @@ public sealed partial class FilesViewModel : PageViewModel
                           : ". You will be asked to delete the originals when each transfer completes.") : ".");
     });
 
-    /// <summary>Waits for a move's transfer to complete and then offers to delete the original.</summary>
-    private async Task OfferDeleteAfterAsync(TransferJob job, ManagedHost srcHost, FileRow item, FilePane srcPane)
+    /// <summary>
+    /// Waits for a move's transfer to complete and then offers to delete the original, on the
+    /// share it was copied from, which the pane may have left since.
+    /// </summary>
+    private async Task OfferDeleteAfterAsync(TransferJob job, ManagedHost srcHost, string? srcShare, FileRow item, FilePane srcPane)
     {
         try
         {
@@ -280,7 +283,7 @@ public sealed partial class FilesViewModel : PageViewModel
             if (!Dialogs.YesNo($"\"{item.Name}\" was copied{(done.Verified ? " and verified" : "")}.\n\n" +
                                $"Delete the original from {srcHost}?", "Finish move"))
                 return;
-            var r = await S.Files.DeleteAsync(srcHost, item.Entry, ShareOf(srcPane));
+            var r = await S.Files.DeleteAsync(srcHost, item.Entry, srcShare);
             Report(r, $"Moved {item.Name}.");
             await srcPane.ReloadAsync();
         }

@@ -308,7 +308,16 @@ public sealed partial class SessionsViewModel : PageViewModel, IPersistentPage
         s.Recording?.Mark("note", text);
         if (s.Host.CustomerId is { } cid)
             S.Customers.AddNote(cid, $"Session note: {s.Host}", text, hostId: s.Host.Id == 0 ? null : s.Host.Id);
-        Status = s.Recording is null ? "Note saved to the customer's notes." : "Note saved to the recording timeline and the customer's notes.";
+        // The status names only where the note went; with neither a recording nor a customer it
+        // was kept nowhere, and that is shown as an error.
+        StatusIsError = s.Recording is null && s.Host.CustomerId is null;
+        Status = (s.Recording is null, s.Host.CustomerId is null) switch
+        {
+            (true, true) => "Note not saved: this host has no customer and the session is not being recorded.",
+            (true, false) => "Note saved to the customer's notes.",
+            (false, true) => "Note saved to the recording timeline.",
+            _ => "Note saved to the recording timeline and the customer's notes.",
+        };
     }
 
     private void UpdateIndicator()

@@ -22,7 +22,9 @@ public partial class RecordingsView : UserControl
         {
             // Until the media reports a duration, position and total time cannot be shown.
             if (!Player.NaturalDuration.HasTimeSpan) return;
-            Timeline.Value = Player.Position.TotalSeconds;
+            // While the thumb is dragged it holds the mouse capture; the slider is left to the user
+            // so the release seeks to where it was dropped.
+            if (!Timeline.IsMouseCaptureWithin) Timeline.Value = Player.Position.TotalSeconds;
             PositionText.Text = $"{Player.Position:hh\\:mm\\:ss} / {Player.NaturalDuration.TimeSpan:hh\\:mm\\:ss}";
         };
 

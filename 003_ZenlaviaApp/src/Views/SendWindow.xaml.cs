@@ -46,6 +46,10 @@ public partial class SendWindow : Window
     private long _rateBytes;
     private DateTime _rateAt;
     private double? _rate;
+    /// <summary>
+    /// One source for the window's life, shared by staging and saving, so closing cancels both
+    /// even when they overlap.
+    /// </summary>
     private CancellationTokenSource? _cts;
     private readonly List<string> _sources = new();
     private readonly DispatcherTimer _poll = new() { Interval = TimeSpan.FromMilliseconds(1500) };
@@ -311,7 +315,7 @@ public partial class SendWindow : Window
         SaveProgressPanel.Visibility = Visibility.Visible;
         SaveBar.Value = 0;
         SaveText.Text = "Starting…";
-        _cts = new CancellationTokenSource();
+        _cts ??= new CancellationTokenSource();
         var progress = new Progress<StageProgress>(p =>
         {
             SaveBar.Value = p.Percent;
@@ -342,7 +346,7 @@ public partial class SendWindow : Window
             _inbox = new List<InboxItem>();
 
         }
-        catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or OperationCanceledException)
+        catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or OperationCanceledException or Microsoft.Data.Sqlite.SqliteException)
         {
             StatusText.Text = Redactor.Redact(ex.Message);
         }
@@ -429,7 +433,7 @@ public partial class SendWindow : Window
         catch (IOException) { return; }
         var result = FetchResultParser.Parse(bytes, _fetch);
         // The host may still be writing the file: try again on the next tick.
-        if (result.Problem is not null && result.Items.Count == 0 && bytes.Length != 0 && result.Problem.Contains("could not be read")) return;
+        if (result.Problem is not null && result.Items.Count == 0 && result.Problem.Contains("could not be read")) return;
         // Once this is set, the guard at the top of this method skips every later tick, so a fetch
         // result is handled only once.
         _hostHashes = FetchResultParser.HostHashes(result);
@@ -634,7 +638,7 @@ public partial class SendWindow : Window
         // to be replaced.
         _poll.Stop();
         _manifest = null;
-        _cts = new CancellationTokenSource();
+        _cts ??= new CancellationTokenSource();
         StageProgressPanel.Visibility = Visibility.Visible;
         StageBar.Value = 0;
         StageText.Text = "Starting…";
