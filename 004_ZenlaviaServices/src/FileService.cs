@@ -47,9 +47,16 @@ public sealed class FileService : IAsyncDisposable
     /// <summary>Resume transfers that were active when the application last closed. Call once at start-up.</summary>
     public Task RestoreAsync() => Task.Run(() => Engine.RestoreAsync(Resolve));
     /// <summary>
-    /// GetOrAdd may run Create more than once under contention; only one result is kept.
+    /// GetOrAdd may run Create more than once under contention; only one result is kept, and a
+    /// provider made here that is not the one kept is disposed, so its connection does not leak.
     /// </summary>
-    public IFileProvider Get(ManagedHost h, string share = "C$") => _providers.GetOrAdd(KeyFor(h, share), _ => Create(h, share));
+    public IFileProvider Get(ManagedHost h, string share = "C$")
+    {
+        IFileProvider? made = null;
+        var kept = _providers.GetOrAdd(KeyFor(h, share), _ => made = Create(h, share));
+        if (made is not null && !ReferenceEquals(made, kept)) (made as IDisposable)?.Dispose();
+        return kept;
+    }
     /// <summary>Resolve a provider from its persisted key. Fails if the host or its credential is gone.</summary>
     public IFileProvider Resolve(string key)
     {
@@ -99,6 +106,11 @@ public sealed class FileService : IAsyncDisposable
         {
             client.Dispose();
             throw new InvalidOperationException($"WARNING: the host key of {h} has changed. Connection refused.");
+        }
+        catch
+        {
+            client.Dispose();    // Failed sign-in, socket error or timeout: the client is released too.
+            throw;
         }
         return new SftpFileProvider(client);
     }

@@ -298,7 +298,7 @@ public sealed class RecordingService
                 if (File.Exists(r.Path))
                     File.Delete(r.Path);
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 AppLog.Warn("Retention could not delete " + r.Path + ": " + ex.Message);
                 // If the file cannot be deleted, the row stays so that the next run tries again

@@ -237,9 +237,9 @@ public sealed partial class SchedulerService : IAsyncDisposable
     {
         var d = new Dictionary<string, object?> { ["Kind"] = kind, ["Payload"] = payload, ["Recurrence"] = recurrence };
         if (cmd is not null) d["Command"] = cmd.Name;
-        // Parameter values are added after the fixed keys, so one named Kind, Payload, Recurrence
-        // or Command replaces that entry in the dialog.
-        foreach (var (k, v) in values) d[k] = v;
+        // Parameter values are added after the fixed keys; one named Kind, Payload, Recurrence or
+        // Command is shown as "Parameter <name>", so the dialog keeps the real command and kind.
+        foreach (var (k, v) in values) d[d.ContainsKey(k) ? $"Parameter {k}" : k] = v;
         return d;
     }
 
