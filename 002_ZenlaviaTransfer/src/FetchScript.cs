@@ -64,8 +64,9 @@ public static class FetchScript
             L("if exist \"" + path + "\\\" set \"K=folder\"");
 
             // A folder is mirrored with robocopy; an exit code of 8 or more means part of it failed.
-            L("if exist \"" + path + "\\\" robocopy \"" + path + "\" \"%DST%\\" + leaf + "\" /E /R:2 /W:2 /NP /NJH /NDL /NFL /NJS >nul");
+            // Its status is set first, because in a .cmd file a set that succeeds resets errorlevel to 0.
             L("if exist \"" + path + "\\\" set \"ST=folder\"");
+            L("if exist \"" + path + "\\\" robocopy \"" + path + "\" \"%DST%\\" + leaf + "\" /E /R:2 /W:2 /NP /NJH /NDL /NFL /NJS >nul");
             // Errorlevel is only consulted after robocopy ran; for a plain file this line is
             // skipped by the folder test.
             L("if exist \"" + path + "\\\" if errorlevel 8 set \"ST=failed\"");

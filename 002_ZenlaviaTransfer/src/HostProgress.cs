@@ -16,7 +16,7 @@ public sealed record HostProgress(
     string? Current,
     double CurrentPercent)
 {
-    /// <summary>Only the last this many characters of the log are read.</summary>
+    /// <summary>Only the last this many characters of the log are read in full; before them only file lines count.</summary>
     public const int MaxLogBytes = 4 * 1024 * 1024;
 
     public double Percent => BytesTotal > 0 ? Math.Min(100, BytesDone * 100.0 / BytesTotal) : 0;
@@ -34,10 +34,14 @@ public sealed record HostProgress(
     public static HostProgress Parse(string log, DropManifest m)
     {
         long total = m.Files.Sum(f => f.Size);
-        // Keeping the tail preserves the newest file and percentage lines, which are the ones the
-        // result is built from.
+        // Keeping the tail preserves the newest file and percentage lines. The file lines before it
+        // are kept too, because every file they name has finished and still counts as done; the cut
+        // goes back to the start of its line so no file line is split.
         if (log.Length > MaxLogBytes)
-            log = log[^MaxLogBytes..];
+        {
+            int cut = log.LastIndexOf('\n', log.Length - MaxLogBytes) + 1;
+            log = string.Join('\n', log[..cut].Split('\n', '\r').Where(l => FileLine.IsMatch(l))) + "\n" + log[cut..];
+        }
 
         // The same path can appear more than once; only the first entry is kept.
         var sizes = m.Files

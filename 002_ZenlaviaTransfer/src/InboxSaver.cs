@@ -149,7 +149,7 @@ public static class InboxSaver
                     _ = MarkOfTheWeb.Apply(final);
                     // The source is deleted only after every check passes and the copy is in
                     // place.
-                    if (deleteFromDrop) { try { System.IO.File.Delete(src); } catch (System.IO.IOException) { /* the copy is good; leaving the original is harmless */ } }
+                    if (deleteFromDrop) { try { System.IO.File.Delete(src); } catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { /* the copy is good; leaving the original is harmless */ } }
                     results.Add(new SavedFile(item.RelPath, final, total2, readHash, true, null));
                 }
                 finally
@@ -162,6 +162,12 @@ public static class InboxSaver
                 // part is null once the move succeeded, so a completed copy is never deleted here.
                 if (part is not null) Cleanup(part);
                 results.Add(Fail(ex is System.IO.InvalidDataException ? ex.Message : $"could not be copied ({ex.GetType().Name})"));
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled save leaves no half-written part file in the chosen folder.
+                if (part is not null) Cleanup(part);
+                throw;
             }
 
             // A row that shows the operator what went wrong, not an exception thrown for

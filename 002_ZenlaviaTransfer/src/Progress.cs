@@ -40,9 +40,10 @@ public sealed record SendReport(bool Intact, string Headline, IReadOnlyList<stri
         int rest = result.Files.Count(f => !f.Verified) - 8;
         if (rest > 0)
             details.Add($"…and {rest} more.");
-        // Missing files never reached the host, so the note about leftovers only applies when some
-        // other failure occurred.
-        if (result.Files.Any(f => f.Status != "missing" && !f.Verified))
+        // Missing files never reached the host, and the staged copy of a file that already exists
+        // there is deleted by the script, so the note about leftovers only applies when some other
+        // failure occurred.
+        if (result.Files.Any(f => f.Status is not ("missing" or "exists") && !f.Verified))
             details.Add("Files that failed are left in the .zenlavia-incoming folder on the host.");
 
         return new SendReport(false,

@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 
 namespace Zenlavia.Transfer;
@@ -29,10 +28,15 @@ public static class ResultParser
         // Anything over the ceiling counts as complete, so the caller stops re-reading a file
         // Parse will only reject.
         if (json.Length > MaxBytes) return true; // Too large to ever be a result: do not retry it.
-        return Encoding.ASCII
-            .GetString(json)
-            .TrimEnd(' ', '\r', '\n', '\t', '\0')
-            .EndsWith("]}", StringComparison.Ordinal);
+        try
+        {
+            using var _ = JsonDocument.Parse(json);
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
     }
 
     /// <summary>

@@ -78,10 +78,11 @@ public sealed class SftpFileProvider : IFileProvider
 
     /// <summary>
     /// The new name goes into the same parent directory, for example "/a/b.txt" renamed to "c.txt"
-    /// becomes "/a/c.txt".
+    /// becomes "/a/c.txt". A relative name with no separator has no parent (GetParent gives the
+    /// name itself), so it becomes the new name alone.
     /// </summary>
     public Task RenameAsync(string path, string newName, CancellationToken ct = default)
-        => MoveAsync(path, Combine(GetParent(path), newName), ct);
+        => MoveAsync(path, path.TrimEnd(Separator).Contains(Separator) ? Combine(GetParent(path), newName) : newName, ct);
 
     public Task MoveAsync(string path, string newPath, CancellationToken ct = default)
         => _client.RenameFileAsync(path, newPath, ct);

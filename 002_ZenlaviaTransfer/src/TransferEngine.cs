@@ -353,7 +353,8 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
             {
                 if (entry.Worker is { } worker && entry.Cts is { } cts)
                 {
-                    entry.Stop = StopReason.Shutdown;
+                    // A pause or cancel already asked for is kept, so a cancelled job still ends cancelled.
+                    if (entry.Stop == StopReason.None) entry.Stop = StopReason.Shutdown;
                     cts.Cancel();
                     running.Add(worker);
                 }
@@ -480,8 +481,18 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
 
         lock (_gate)
         {
-            entry.Resume = true;
-            job.Record.State = TransferState.Paused;
+            // Read again under the lock Cancel takes: a Cancel that came after the check above
+            // found the job still running and left it to this worker.
+            if (entry.Stop != StopReason.Cancel)
+            {
+                entry.Resume = true;
+                job.Record.State = TransferState.Paused;
+            }
+        }
+        if (entry.Stop == StopReason.Cancel)
+        {
+            await FinishCancelledAsync(entry).ConfigureAwait(false);
+            return;
         }
 
         Persist(job);

@@ -758,10 +758,9 @@ public partial class SendWindow : Window
             // the log, or remove it, while this read is open.
             using (var stream = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
-                // Only the last 4 MiB of the log are read. Progress is parsed from the tail, and a
-                // log larger than this costs no more to read. A 10 MiB log reads from offset 6 MiB
-                // to the end.
-                int n = (int)Math.Min(stream.Length, 4L << 20);
+                // The whole log is read: HostProgress keeps only the tail's percentages, but every
+                // file named before the tail has finished and must still count.
+                int n = (int)stream.Length;
                 // Seeking backwards by n from the end is always valid here, because n is never
                 // more than the stream length.
                 stream.Seek(-n, SeekOrigin.End);

@@ -37,6 +37,7 @@ public class TransferDropTests
         var result = $$"""{"id":"{{Id}}","files":[{"path":"pack/a.txt","status":"ok","sha256":"{{a.Sha256.ToLowerInvariant()}}"},{"path":"pack/sub/b.txt","status":"exists","sha256":""},{"path":"top.txt","status":"ok","sha256":"{{new string('0', 64)}}"}]}""" + "\r\n";
         Assert.False(ResultParser.LooksComplete(Encoding.ASCII.GetBytes(result[..60])));
         Assert.True(ResultParser.LooksComplete(Encoding.ASCII.GetBytes(result)));
+        Assert.True(ResultParser.LooksComplete(Encoding.ASCII.GetBytes($$"""{"files":[],"id":"{{Id}}"}""")));
         var parsed = ResultParser.Parse(Encoding.ASCII.GetBytes(result), m);
         Assert.Equal(["ok", "exists", "hash differs"], parsed.Files.OrderBy(f => f.Path, StringComparer.Ordinal).Select(f => f.Status));
         var report = SendReport.From(m, parsed);
@@ -48,6 +49,10 @@ public class TransferDropTests
         var log = "\t    New File  \t\t    1000\tpack\\a.txt\r\n  50%\r 100%\r\n\t    New File  \t\t    2000\tpack\\sub\\b.txt\r\n  30%\r\n";
         var progress = HostProgress.Parse(log, m);
         Assert.Equal((2, 1, 1600L, "pack/sub/b.txt"), (progress.FilesStarted, progress.FilesDone, progress.BytesDone, progress.Current));
+        // A log past the limit still counts the files finished before its tail.
+        var longLog = log + string.Concat(Enumerable.Repeat("  30%\r\n", HostProgress.MaxLogBytes / 7)) + "\t    New File  \t\t    300\ttop.txt\r\n";
+        progress = HostProgress.Parse(longLog, m);
+        Assert.Equal((3, 2, 3000L, "top.txt"), (progress.FilesStarted, progress.FilesDone, progress.BytesDone, progress.Current));
     }
 
     [Fact]
@@ -88,6 +93,9 @@ public class TransferDropTests
         var script = FetchScript.Generate(request, 'z');
         Assert.Contains($"set \"RES=\\\\tsclient\\Z\\in\\recv-{Id}.json\"", script);
         Assert.Contains("{\"name\":\"Logs\",", script);
+        // robocopy's exit code is tested on the very next line, before a set can reset it.
+        var lines = script.Split("\r\n");
+        Assert.Contains("if errorlevel 8", lines[Array.FindIndex(lines, l => l.Contains("robocopy")) + 1]);
         Assert.Throws<ArgumentException>(() => FetchScript.Generate(new FetchRequest(Id, [@"C:\a&b.txt"]), 'z'));
         Assert.NotNull(new FetchRequest(Id, [@"C:\a\r.txt", @"C:\b\R.TXT"]).Validate());
 
