@@ -113,9 +113,20 @@ public sealed class PowerShellHost : IRemoteHost, IAsyncDisposable
             }
 
             // If ct fires, WaitAsync throws before _pool is assigned, so a cancelled open is never
-            // handed out.
-            await Task.Factory.FromAsync(pool.BeginOpen, pool.EndOpen, null)
-                .WaitAsync(ct).ConfigureAwait(false);
+            // handed out. Nothing else holds such a pool, or one that failed or timed out, so it is
+            // disposed here once its open has settled, as a pool closed mid-open can still add a
+            // runspace; else each retry would leave its runspaces and connection behind.
+            var open = Task.CompletedTask;
+            try
+            {
+                open = Task.Factory.FromAsync(pool.BeginOpen, pool.EndOpen, null);
+                await open.WaitAsync(ct).ConfigureAwait(false);
+            }
+            catch
+            {
+                _ = open.ContinueWith(_ => pool.Dispose(), TaskScheduler.Default);
+                throw;
+            }
             _pool = pool;
             return pool;
         }

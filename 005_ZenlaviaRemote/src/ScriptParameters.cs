@@ -11,7 +11,8 @@ namespace Zenlavia.Remote;
 public static class ScriptParameters
 {
     /// <param name="Mandatory">
-    /// <c>true</c> when the script marks the parameter <c>[Parameter(Mandatory=$true)]</c>.
+    /// <c>true</c> when the script marks the parameter <c>[Parameter(Mandatory=$true)]</c>, in any
+    /// casing, as PowerShell reads attribute names.
     /// </param>
     public sealed record Param(string Name, string Type, bool Mandatory, string? Default);
 
@@ -33,7 +34,7 @@ public static class ScriptParameters
             Name: p.Name.VariablePath.UserPath,
             Type: p.StaticType.Name,
             Mandatory: p.Attributes.OfType<AttributeAst>().Any(a =>
-                a.TypeName.Name == "Parameter"
+                a.TypeName.Name.Equals("Parameter", StringComparison.OrdinalIgnoreCase)
                 && a.NamedArguments.Any(n => n.ArgumentName.Equals("Mandatory", StringComparison.OrdinalIgnoreCase)
                     && !string.Equals(n.Argument?.Extent.Text, "$false", StringComparison.OrdinalIgnoreCase))),
             Default: p.DefaultValue?.Extent.Text)).ToList();

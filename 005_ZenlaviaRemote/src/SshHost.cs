@@ -59,10 +59,12 @@ public sealed class SshHost : IRemoteHost, IAsyncDisposable
 
     private async Task<SshClient> ConnectAsync(CancellationToken ct)
     {
-        // Reuses the client while it is still connected. A dropped connection is replaced by a
-        // fresh connect.
+        // Reuses the client while it is still connected. A dropped connection is disposed and
+        // replaced by a fresh connect.
         if (_client is { IsConnected: true })
             return _client;
+        _client?.Dispose();
+        _client = null;
         using var cred = _credential() ?? throw new InvalidOperationException($"Set a credential for {Name} to connect over SSH.");
         // A credential of kind SshPrivateKey holds the key text (OpenSSH/PEM) as its secret, as
         // FileService reads it. Any other kind is used as the password.
@@ -86,7 +88,16 @@ public sealed class SshHost : IRemoteHost, IAsyncDisposable
             }
             e.CanTrust = expected is not null && expected == presented;
         };
-        await Task.Run(() => client.Connect(), ct).ConfigureAwait(false);
+        try
+        {
+            await Task.Run(() => client.Connect(), ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // Not cached, so nothing else would release its socket.
+            client.Dispose();
+            throw;
+        }
         // Cached only after Connect succeeds, so a failed handshake is retried on the next call.
         _client = client;
         return client;

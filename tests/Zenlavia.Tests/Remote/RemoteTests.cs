@@ -40,6 +40,11 @@ public sealed class RemoteTestConfirm(bool accept) : IConfirmationService
     }
 }
 
+/// <summary>A test here counts the process's runspaces, so no other test may open any meanwhile.</summary>
+[CollectionDefinition(nameof(RemoteTests), DisableParallelization = true)]
+public sealed class RemoteSerial;
+
+[Collection(nameof(RemoteTests))]
 public sealed class RemoteTests
 {
     private readonly RemoteTestKeyStore _keys = new();
@@ -67,6 +72,24 @@ public sealed class RemoteTests
         var r = await host.TestAsync();
         Assert.True(r.Ok, r.Message);
         Assert.Matches(@"^Connected to .* \(PowerShell 7\.6\.\d+\) as " + Environment.UserName + @"\.$", r.Message);
+    }
+
+    [Fact]
+    public async Task Cancelling_while_the_pool_opens_leaves_no_runspace_behind()
+    {
+        using var newer = System.Management.Automation.PowerShell.Create()
+            .AddScript("@(Get-Runspace | Where-Object Id -gt ([runspace]::DefaultRunspace.Id)).Count");
+        Assert.Equal(0, newer.Invoke<int>()[0]);
+        await using (var host = PowerShellHost.Local())
+        {
+            using var cts = new CancellationTokenSource();
+            // RunAsync first yields while the pool opens, so the cancel lands mid-open.
+            var run = host.RunAsync(new RemoteScript("t.open", "Open", DangerLevel.Read, "1"), ct: cts.Token);
+            cts.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        }
+        await Task.Delay(1000);   // time for an abandoned open to finish
+        Assert.Equal(0, newer.Invoke<int>()[0]);
     }
 
     [Fact]
@@ -197,6 +220,7 @@ public sealed class RemoteTests
         Assert.Null(error);
         Assert.Equal("Name", Assert.Single(ScriptParameters.Parse("param([string]$Name", out error)).Name);
         Assert.NotNull(error);
+        Assert.True(Assert.Single(ScriptParameters.Parse("param([parameter(mandatory)]$Name)", out _)).Mandatory);
     }
 
     [Fact]
