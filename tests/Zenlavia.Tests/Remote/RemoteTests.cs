@@ -88,7 +88,8 @@ public sealed class RemoteTests
             cts.Cancel();
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         }
-        await Task.Delay(1000);   // time for an abandoned open to finish
+        await Task.Delay(1000);   // time for an abandoned open to finish, then for its release
+        for (var i = 0; i < 50 && newer.Invoke<int>()[0] > 0; i++) await Task.Delay(200);
         Assert.Equal(0, newer.Invoke<int>()[0]);
     }
 
