@@ -473,16 +473,11 @@ public sealed partial class TransferEngine : IAsyncDisposable, IDisposable
         var job = entry.Job;
         job.SpeedBytesPerSecond = 0;
         job.Eta = null;
-        if (entry.Stop == StopReason.Cancel)
-        {
-            await FinishCancelledAsync(entry).ConfigureAwait(false);
-            return;
-        }
 
         lock (_gate)
         {
-            // Read again under the lock Cancel takes: a Cancel that came after the check above
-            // found the job still running and left it to this worker.
+            // Read under the lock Cancel takes: a Cancel that finds the job still running leaves
+            // it to this worker, and one that finds it Paused finishes it itself.
             if (entry.Stop != StopReason.Cancel)
             {
                 entry.Resume = true;
